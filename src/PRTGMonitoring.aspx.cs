@@ -1,0 +1,299 @@
+using System;
+using System.Xml;
+using System.Linq;
+using System.Data.Common;
+using System.Web;
+
+namespace CyvoVia
+{
+    public partial class PRTGMonitoring : System.Web.UI.Page
+    {
+        protected void Page_Load(object sender, EventArgs e)
+        {
+            //save 
+            Response.Clear();
+            Response.CacheControl = "no-cache";
+            Response.ContentType = "application/xml";
+            Response.Cache.SetCacheability(HttpCacheability.NoCache);
+            Response.Cache.SetCacheability(HttpCacheability.NoCache);
+            Response.Expires = -1;
+            Response.Cache.SetAllowResponseInBrowserHistory(true);
+
+            GetXmlToShow().Save(Response.Output);
+            Response.End();
+        }
+
+        private XmlDocument GetXmlToShow()
+        {
+            int currentsessions = 0;
+            int currentErrors = 0;
+            int currentSid = 0;
+            int currenttac = 0;
+            int currentErrorsToday = 0;
+            int currentTAGs = 0;
+            int currentServer = 0;
+            try
+            {
+                //in colSVC stecken die aktuell zugeordneten SessionIDs - zählt man die, bekommt man die Anzahl der laufenden Sessions.
+                //für alle Sessions zählt man die Errors, die wegen fehlender ACCESS verursacht wurde - zum finden kaputter Pfade
+                //count open session
+                foreach (Global.ClsCustomSessionVariables sesvar in Global.colCustomSessionVariables)
+                {
+                    currentsessions = currentsessions + 1;
+                    currentSid = currentSid + sesvar.SessionIDs.Count();
+                    currentErrors = currentErrors + sesvar.ErrorCount;
+
+                    currenttac = currenttac + sesvar.colTableAndCommand.Count();
+
+
+                }
+            }
+            catch (Exception)
+            {
+                //nothing to do
+            }
+            try
+            {
+                using (var conn = DB.GetSQLiteConnection())
+                {
+                    conn.Open();
+                    //in the LOG zählen, die vom Heute sind
+                    using (System.Data.SQLite.SQLiteCommand cmd = new System.Data.SQLite.SQLiteCommand
+                        ("SELECT COUNT(CreatedDate) AS MyCount FROM ErrorLog WHERE Cast((JulianDay('now') - JulianDay(createddate)) AS INTEGER) = 0", conn))
+                    {
+                        using (System.Data.SQLite.SQLiteDataReader reader = cmd.ExecuteReader())
+                        {
+                            while (reader.Read())
+                            {
+                                int.TryParse(reader["MyCount"].ToString(), out currentErrorsToday);
+                            }
+                        }
+                    }
+                    //wieviele TAGs sind aktiv?
+                    //number of active TAGS
+                    using (System.Data.SQLite.SQLiteCommand cmd = new System.Data.SQLite.SQLiteCommand
+                        ("SELECT COUNT(Id) AS MyCount FROM NamedTags", conn))
+                    {
+                        using (System.Data.SQLite.SQLiteDataReader reader = cmd.ExecuteReader())
+                        {
+                            while (reader.Read())
+                            {
+                                int.TryParse(reader["MyCount"].ToString(), out currentTAGs);
+                            }
+                        }
+                    }
+                    //number of active SERVERS = shares?
+                    using (System.Data.SQLite.SQLiteCommand cmd = new System.Data.SQLite.SQLiteCommand
+                        ("SELECT COUNT(Id) AS MyCount FROM ServerShares", conn))
+                    {
+                        using (System.Data.SQLite.SQLiteDataReader reader = cmd.ExecuteReader())
+                        {
+                            while (reader.Read())
+                            {
+                                int.TryParse(reader["MyCount"].ToString(), out currentServer);
+                            }
+                        }
+                    }
+                    conn.Close();
+                }
+            }
+            catch (Exception)
+            {
+                //nothing to do
+            }
+
+            //XML schreiben zurückgeben
+            XmlDocument myXML = new XmlDocument();
+            XmlElement RootPRTG = myXML.CreateElement("prtg");
+            myXML.AppendChild(RootPRTG);
+
+            XmlElement xmlefirst = myXML.CreateElement("result");
+            RootPRTG.AppendChild(xmlefirst);
+            XmlElement xmluser = myXML.CreateElement("channel");
+            xmluser.InnerText = "Total users active";
+            xmlefirst.AppendChild(xmluser);
+            XmlElement xmluservalue = myXML.CreateElement("value");
+            xmluservalue.InnerText = currentsessions.ToString();
+            xmlefirst.AppendChild(xmluservalue);
+
+            XmlElement xmlensecond = myXML.CreateElement("result");
+            RootPRTG.AppendChild(xmlensecond);
+            XmlElement xmlnot = myXML.CreateElement("channel");
+            xmlnot.InnerText = "Total active keywords";
+            xmlensecond.AppendChild(xmlnot);
+            XmlElement xmlnotval = myXML.CreateElement("value");
+            xmlnotval.InnerText = currenttac.ToString();
+            xmlensecond.AppendChild(xmlnotval);
+
+
+
+            XmlElement xmlethird = myXML.CreateElement("result");
+            RootPRTG.AppendChild(xmlethird);
+            XmlElement xmlsession = myXML.CreateElement("channel");
+            xmlsession.InnerText = "Total sessions / results";
+            xmlethird.AppendChild(xmlsession);
+            XmlElement xmlsessionval = myXML.CreateElement("value");
+            xmlsessionval.InnerText = currentSid.ToString();
+            xmlethird.AppendChild(xmlsessionval);
+
+            XmlElement xmlefourth = myXML.CreateElement("result");
+            RootPRTG.AppendChild(xmlefourth);
+            XmlElement xmluservalerr = myXML.CreateElement("channel");
+            xmluservalerr.InnerText = "Total Errors for active users";
+            xmlefourth.AppendChild(xmluservalerr);
+            XmlElement xmlerrval = myXML.CreateElement("value");
+            xmlerrval.InnerText = currentErrors.ToString();
+            xmlefourth.AppendChild(xmlerrval);
+
+            XmlElement xmlefiveth = myXML.CreateElement("result");
+            RootPRTG.AppendChild(xmlefiveth);
+            XmlElement xmlerrlogt = myXML.CreateElement("channel");
+            xmlerrlogt.InnerText = "Total Errors in Log for today";
+            xmlefiveth.AppendChild(xmlerrlogt);
+            XmlElement xmlerrvalt = myXML.CreateElement("value");
+            xmlerrvalt.InnerText = currentErrorsToday.ToString();
+            xmlefiveth.AppendChild(xmlerrvalt);
+
+            XmlElement xmlesixth = myXML.CreateElement("result");
+            RootPRTG.AppendChild(xmlesixth);
+            XmlElement xmltags = myXML.CreateElement("channel");
+            xmltags.InnerText = "Total named TAGs";
+            xmlesixth.AppendChild(xmltags);
+            XmlElement xmltagsval = myXML.CreateElement("value");
+            xmltagsval.InnerText = currentTAGs.ToString();
+            xmlesixth.AppendChild(xmltagsval);
+
+            XmlElement xmleseven = myXML.CreateElement("result");
+            RootPRTG.AppendChild(xmleseven);
+            XmlElement xmlsts = myXML.CreateElement("channel");
+            xmlsts.InnerText = "Total search targets";
+            xmleseven.AppendChild(xmlsts);
+            XmlElement xmlstsval = myXML.CreateElement("value");
+            xmlstsval.InnerText = currentServer.ToString();
+            xmleseven.AppendChild(xmlstsval);
+            //create output
+            try
+            {
+                Validation.MonitoringReValidate();
+                int errlvl = 0;
+                string errmsg = string.Empty;
+                int ErrAgeinMin = 0;
+                using (var conn = DB.GetSQLiteConnection())
+                {
+                    conn.Open();
+                    try
+                    {                        
+                        using (System.Data.SQLite.SQLiteCommand cmd = new System.Data.SQLite.SQLiteCommand
+                                            (conn))
+                        {
+                            cmd.CommandText = "SELECT * FROM Validation";
+                            using (System.Data.SQLite.SQLiteDataReader reader = cmd.ExecuteReader())
+                            {
+                                while (reader.Read())
+                                {
+                                    int.TryParse(reader["Result"].ToString(), out errlvl);
+                                    errmsg = reader["Details"].ToString();
+                                    DateTime Checkomatim = DateTime.Now;
+                                    DateTime.TryParse(reader["LastCheck"].ToString(),out Checkomatim);
+                                    TimeSpan TD = DateTime.Now.Subtract(Checkomatim);
+                                    ErrAgeinMin = (int)TD.TotalMinutes;
+                                    break;
+                                }
+                            }
+                        }
+                    }
+                    catch (Exception) { }
+                    conn.Close();
+                }
+                
+
+               //status
+                XmlElement xmleight = myXML.CreateElement("result");
+                RootPRTG.AppendChild(xmleight);
+                XmlElement xmleighthc = myXML.CreateElement("channel");
+                xmleighthc.InnerText = "Validation Status";
+                xmleight.AppendChild(xmleighthc);
+                XmlElement xmleightval = myXML.CreateElement("value");
+                //if ok - always 0
+                if (errlvl == 0)
+                {
+                    xmleightval.InnerText = "1";
+                }
+                else
+                {
+                    xmleightval.InnerText = errlvl.ToString();
+                }
+                xmleight.AppendChild(xmleightval);
+                XmlElement xmleightmin = myXML.CreateElement("LimitMode");
+                xmleightmin.InnerText = "1";
+                xmleight.AppendChild(xmleightmin);
+
+                XmlElement xmleightminlt = myXML.CreateElement("LimitMinError");
+                xmleightminlt.InnerText = "1";
+                xmleight.AppendChild(xmleightminlt);
+
+                XmlElement xmleightmaxlt = myXML.CreateElement("LimitMaxError");
+                xmleightmaxlt.InnerText = "2";
+                xmleight.AppendChild(xmleightmaxlt);
+                //Prtg Portal - 2 = error - 1 warning - 0 green
+                //Here:        2 = error - 1=warning - 0=green
+                XmlElement xmlechumax = myXML.CreateElement("LimitMaxWarning");
+                xmlechumax.InnerText = "1";
+                xmleight.AppendChild(xmlechumax);
+
+                XmlElement xmlephum = myXML.CreateElement("LimitWarningMsg");
+                if (errlvl > 1)
+                {
+                    xmlephum.InnerText = errmsg;
+                }
+                xmleight.AppendChild(xmlephum);
+
+                XmlElement xmlepmax = myXML.CreateElement("LimitErrorMsg");
+                if (errlvl > 2)
+                {
+                    xmlepmax.InnerText = errmsg;
+                }
+                xmleight.AppendChild(xmlepmax);
+                //if Errlvl =1 = no rror name = text
+
+                if (errlvl > 1)
+                {
+                    XmlElement xmleightone = myXML.CreateElement("Text");
+                    xmleightone.InnerText = errmsg;
+                    RootPRTG.AppendChild(xmleightone);
+                }
+
+               
+                //age
+                XmlElement xmleh = myXML.CreateElement("result");
+                RootPRTG.AppendChild(xmleh);
+                XmlElement xmlehh = myXML.CreateElement("channel");
+                xmlehh.InnerText = "Validation age (minutes)";
+                xmleh.AppendChild(xmlehh);
+
+                XmlElement xmlehhval = myXML.CreateElement("value");
+               
+                    xmlehhval.InnerText = ErrAgeinMin.ToString();
+             
+                xmleh.AppendChild(xmlehhval);
+
+                XmlElement xmlehhmin = myXML.CreateElement("LimitMode");
+                xmlehhmin.InnerText = "1";
+                xmleh.AppendChild(xmlehhmin);
+
+                int valint = 0;
+                int.TryParse(DB.GetConfigParameter("Monitoring", "Validation Interval"), out valint);
+
+                XmlElement xmlehhminlt = myXML.CreateElement("LimitMaxError");
+                xmlehhminlt.InnerText = valint.ToString();
+                xmleh.AppendChild(xmlehhminlt);
+            }
+            catch (Exception)
+            {
+
+
+            }
+            return myXML;
+        }
+    }
+}
