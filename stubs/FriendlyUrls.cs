@@ -1,0 +1,84 @@
+// Stand-in for Microsoft.AspNet.FriendlyUrls, which NuGet does not serve here: only the members that
+// RouteConfig and ViewSwitcher call. It routes extensionless URLs to their .aspx pages and records the
+// view (Mobile or Desktop) asked for through the route "AspNet.FriendlyUrls.SwitchView".
+using System;
+using System.Web;
+using System.Web.Hosting;
+using System.Web.Routing;
+
+namespace Microsoft.AspNet.FriendlyUrls
+{
+    public enum RedirectMode
+    {
+        Off
+    }
+
+    public class FriendlyUrlSettings
+    {
+        public RedirectMode AutoRedirectMode { get; set; }
+    }
+
+    public static class RouteCollectionExtensions
+    {
+        public const string ViewCookie = "AspNet.FriendlyUrls.View";
+
+        public static void EnableFriendlyUrls(this RouteCollection routes, FriendlyUrlSettings settings)
+        {
+            routes.Add("AspNet.FriendlyUrls.SwitchView", new Route("__FriendlyUrls_SwitchView/{newView}/{newWindow}", new SwitchViewRouteHandler()));
+            routes.Add(new ExtensionlessRoute());
+        }
+
+        private class ExtensionlessRoute : RouteBase
+        {
+            public override RouteData GetRouteData(HttpContextBase httpContext)
+            {
+                string path = httpContext.Request.AppRelativeCurrentExecutionFilePath.TrimEnd('/');
+                string page = (path == "~" ? "~/Default" : path) + ".aspx";
+                if (VirtualPathUtility.GetExtension(path) != string.Empty || !HostingEnvironment.VirtualPathProvider.FileExists(page))
+                {
+                    return null;
+                }
+                return new RouteData(this, new PageRouteHandler(page, false));
+            }
+
+            public override VirtualPathData GetVirtualPath(RequestContext requestContext, RouteValueDictionary values)
+            {
+                return null;
+            }
+        }
+
+        private class SwitchViewRouteHandler : IRouteHandler, IHttpHandler
+        {
+            public IHttpHandler GetHttpHandler(RequestContext requestContext)
+            {
+                return this;
+            }
+
+            public bool IsReusable => true;
+
+            public void ProcessRequest(HttpContext context)
+            {
+                string view = (string)context.Request.RequestContext.RouteData.Values["newView"];
+                context.Response.Cookies.Add(new HttpCookie(ViewCookie, view) { Path = "/" });
+                string returnUrl = context.Request.QueryString["ReturnUrl"];
+                context.Response.Redirect(string.IsNullOrEmpty(returnUrl) || !returnUrl.StartsWith("/") ? "~/" : returnUrl);
+            }
+        }
+    }
+}
+
+namespace Microsoft.AspNet.FriendlyUrls.Resolvers
+{
+    public static class WebFormsFriendlyUrlResolver
+    {
+        public static bool IsMobileView(HttpContextBase httpContext)
+        {
+            HttpCookie view = httpContext.Request.Cookies[RouteCollectionExtensions.ViewCookie];
+            if (view != null)
+            {
+                return string.Equals(view.Value, "Mobile", StringComparison.OrdinalIgnoreCase);
+            }
+            return httpContext.Request.Browser.IsMobileDevice;
+        }
+    }
+}

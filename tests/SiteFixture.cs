@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace CyvoVia.Tests
+{
+    /// <summary>Starts serve.sh (the built site) on a free port with a fresh database, and stops it after.</summary>
+    public class SiteFixture : IDisposable
+    {
+        public string Root { get; }
+        public string BaseUrl { get; }
+        private readonly Process server;
+
+        public SiteFixture()
+        {
+            Root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(Root, "serve.sh")))
+            {
+                Root = Path.GetDirectoryName(Root);
+            }
+            File.Delete(Path.Combine(Root, "src", "App_Data", "sqlconfig.db"));
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            BaseUrl = "http://127.0.0.1:" + port;
+            server = Process.Start(new ProcessStartInfo("bash", $"serve.sh {port}") { WorkingDirectory = Root });
+            using var probe = new HttpClient();
+            for (var until = DateTime.Now.AddSeconds(90); ; Thread.Sleep(500))
+            {
+                try
+                {
+                    if (probe.GetAsync(BaseUrl + "/").Result.StatusCode == HttpStatusCode.Unauthorized) break;
+                }
+                catch (AggregateException) when (DateTime.Now < until) { }
+            }
+        }
+
+        public Browser As(string user) => new Browser(BaseUrl, user);
+
+        public void Dispose()
+        {
+            Process.Start("kill", "-TERM " + server.Id).WaitForExit();
+            if (!server.WaitForExit(15000)) server.Kill(true);
+        }
+    }
+
+    [CollectionDefinition("site")]
+    public class SiteCollection : ICollectionFixture<SiteFixture> { }
+
+    /// <summary>One signed-in user with a cookie jar, posting forms back the way a browser does.</summary>
+    public class Browser
+    {
+        private readonly HttpClient client;
+        public string Html { get; private set; }
+        public string Url { get; private set; }
+
+        public Browser(string baseUrl, string user)
+        {
+            client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(baseUrl) };
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":x")));
+        }
+
+        public HttpResponseMessage Get(string url)
+        {
+            var response = client.GetAsync(url).Result;
+            Html = response.Content.ReadAsStringAsync().Result;
+            Url = response.RequestMessage.RequestUri.PathAndQuery;
+            return response;
+        }
+
+        /// <summary>The form's hidden and text fields, with the values given; a name is matched by its ending $id.</summary>
+        public Dictionary<string, string> Fields(params (string Id, string Value)[] values)
+        {
+            var fields = new Dictionary<string, string>();
+            foreach (Match input in Regex.Matches(Html, "<input[^>]*>"))
+            {
+                string type = Attribute(input.Value, "type") ?? "text";
+                string name = Attribute(input.Value, "name");
+                if (name != null && (type == "hidden" || type == "text")) fields[name] = WebUtility.HtmlDecode(Attribute(input.Value, "value") ?? "");
+            }
+            foreach (var (id, value) in values) fields[Name(id)] = value;
+            return fields;
+        }
+
+        public string Name(string id)
+        {
+            var match = Regex.Matches(Html, "name=\"([^\"]*)\"").Select(m => m.Groups[1].Value).FirstOrDefault(n => n == id || n.EndsWith("$" + id));
+            Assert.True(match != null, "no field " + id);
+            return match;
+        }
+
+        /// <summary>Clicks the submit button with this id, after filling in the given fields.</summary>
+        public HttpResponseMessage Click(string buttonId, params (string, string)[] values)
+        {
+            var fields = Fields(values);
+            string name = Name(buttonId);
+            fields[name] = Attribute(Regex.Match(Html, "<input[^>]*name=\"" + Regex.Escape(name) + "\"[^>]*>").Value, "value");
+            return Post(new FormUrlEncodedContent(fields));
+        }
+
+        /// <summary>Follows a __doPostBack link, such as a GridView's Edit$0.</summary>
+        public HttpResponseMessage PostBack(string target, string argument, params (string, string)[] values)
+        {
+            var fields = Fields(values);
+            fields["__EVENTTARGET"] = target;
+            fields["__EVENTARGUMENT"] = argument;
+            return Post(new FormUrlEncodedContent(fields));
+        }
+
+        public HttpResponseMessage Post(HttpContent content)
+        {
+            string action = WebUtility.HtmlDecode(Attribute(Regex.Match(Html, "<form[^>]*>").Value, "action"));
+            var response = client.PostAsync(new Uri(new Uri(client.BaseAddress, Url), action), content).Result;
+            Html = response.Content.ReadAsStringAsync().Result;
+            Url = response.RequestMessage.RequestUri.PathAndQuery;
+            return response;
+        }
+
+        public static string Attribute(string tag, string name)
+        {
+            var m = Regex.Match(tag, "\\s" + name + "=\"([^\"]*)\"");
+            return m.Success ? m.Groups[1].Value : null;
+        }
+
+        /// <summary>The text of the page with tags dropped and entities decoded.</summary>
+        public string Text => WebUtility.HtmlDecode(Regex.Replace(Html, "<[^>]*>", " "));
+    }
+}
