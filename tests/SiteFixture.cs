@@ -30,18 +30,19 @@ namespace CyvoVia.Tests
                 Root = Path.GetDirectoryName(Root);
             }
             File.Delete(Path.Combine(Root, "src", "App_Data", "sqlconfig.db"));
+            if (Directory.Exists(Path.Combine(Root, "src", "Resources"))) Directory.Delete(Path.Combine(Root, "src", "Resources"), true);
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             BaseUrl = "http://127.0.0.1:" + port;
             server = Process.Start(new ProcessStartInfo("bash", $"serve.sh {port}") { WorkingDirectory = Root });
-            using var probe = new HttpClient();
+            // The first visit of the home page, as the first user's, makes the database.
             for (var until = DateTime.Now.AddSeconds(90); ; Thread.Sleep(500))
             {
                 try
                 {
-                    if (probe.GetAsync(BaseUrl + "/").Result.StatusCode == HttpStatusCode.Unauthorized) break;
+                    if (As("root").Get("/").StatusCode == HttpStatusCode.OK) break;
                 }
                 catch (AggregateException) when (DateTime.Now < until) { }
             }
@@ -96,7 +97,7 @@ namespace CyvoVia.Tests
 
         public string Name(string id)
         {
-            var match = Regex.Matches(Html, "name=\"([^\"]*)\"").Select(m => m.Groups[1].Value).FirstOrDefault(n => n == id || n.EndsWith("$" + id));
+            var match = Regex.Matches(Html, "(?:name=\"|__doPostBack\\(&#39;)([^\"&]*)[\"&]").Select(m => m.Groups[1].Value).FirstOrDefault(n => n == id || n.EndsWith("$" + id));
             Assert.True(match != null, "no field " + id);
             return match;
         }
@@ -118,6 +119,32 @@ namespace CyvoVia.Tests
             fields["__EVENTARGUMENT"] = argument;
             return Post(new FormUrlEncodedContent(fields));
         }
+
+        /// <summary>Posts the form with a file in the FileUpload of this id, as a click on the button of that id.</summary>
+        public HttpResponseMessage Upload(string buttonId, string fileId, byte[] file, string contentType)
+        {
+            var content = new MultipartFormDataContent();
+            foreach (var field in Fields()) content.Add(new StringContent(field.Value), field.Key);
+            string button = Name(buttonId);
+            content.Add(new StringContent("x"), button);
+            var part = new ByteArrayContent(file);
+            part.Headers.ContentType = new MediaTypeHeaderValue(contentType);
+            content.Add(part, Name(fileId), "upload" + (contentType == "image/jpeg" ? ".jpg" : ".txt"));
+            return Post(content);
+        }
+
+        /// <summary>The __doPostBack argument of a command link (Edit, Delete) in the grid row that holds this cell text.</summary>
+        public string RowCommand(string grid, string cellText, string command)
+        {
+            string table = Regex.Match(Html, "<table[^>]*id=\"[^\"]*" + grid + "\"[\\s\\S]*?</table>").Value;
+            string row = Regex.Matches(table, "<tr[\\s\\S]*?</tr>").Select(m => m.Value).FirstOrDefault(r => r.Contains(">" + cellText + "<") || r.Contains("value=\"" + cellText + "\""));
+            Assert.True(row != null, cellText + " not in " + grid);
+            return Regex.Match(row, command + "\\$\\d+").Value;
+        }
+
+        /// <summary>The names of the text boxes of the grid row in edit mode, in column order.</summary>
+        public string[] EditBoxes(string grid) =>
+            Regex.Matches(Html, "<input[^>]*name=\"([^\"]*\\$" + grid + "\\$[^\"]*)\"").Select(m => m.Groups[1].Value).ToArray();
 
         public HttpResponseMessage Post(HttpContent content)
         {
