@@ -159,15 +159,15 @@ namespace CyvoVia {
 
                             if (r["ServerName"].ToString().Length <= 0) {
                                 Result += WriteValidationLine(r["Id"].ToString(), "...server field is empty", vc.Error());
-                                // Cast assumes Id is stored as a 32-bit integer; another type
-                                // throws and aborts the whole run.
+                                // SQLite hands the INTEGER PRIMARY KEY back as Int64, so it is
+                                // converted rather than cast.
                                 colValidationStatus.Add(new ValidationStatus() {
                                     Status = ValidationStatus.StatusType.warning,
                                     StatusInformation = "server name not set",
                                     Server = r["ServerName"].ToString(),
                                     Share = r["ShareName"].ToString(),
                                     OnObject = ValidationStatus.ObjectType.Id,
-                                    Id = (int)r["Id"]
+                                    Id = Convert.ToInt32(r["Id"])
                                 });
                             }
 

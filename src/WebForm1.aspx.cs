@@ -986,14 +986,14 @@ namespace CyvoVia
         private string CleanFileNameForSQL(string FileName)
         {
             string tRt = FileName;
-            tRt.Replace("/", string.Empty);
-            tRt.Replace("*", "%");
-            tRt.Replace("?", string.Empty);
-            tRt.Replace("\"", string.Empty);
-            tRt.Replace("\"", string.Empty);
-            tRt.Replace("<", string.Empty);
-            tRt.Replace(">", string.Empty);
-            tRt.Replace("|", string.Empty);
+            tRt = tRt.Replace("/", string.Empty);
+            tRt = tRt.Replace("*", "%");
+            tRt = tRt.Replace("?", string.Empty);
+            tRt = tRt.Replace("\"", string.Empty);
+            tRt = tRt.Replace("\"", string.Empty);
+            tRt = tRt.Replace("<", string.Empty);
+            tRt = tRt.Replace(">", string.Empty);
+            tRt = tRt.Replace("|", string.Empty);
             return tRt.Trim();
         }
 
