@@ -133,14 +133,17 @@ namespace CyvoVia.Tests
             return Post(content);
         }
 
-        /// <summary>The __doPostBack argument of a command link (Edit, Delete) in the grid row that holds this cell text.</summary>
-        public string RowCommand(string grid, string cellText, string command)
+        /// <summary>The grid row that holds this cell text.</summary>
+        public string Row(string grid, string cellText)
         {
             string table = Regex.Match(Html, "<table[^>]*id=\"[^\"]*" + grid + "\"[\\s\\S]*?</table>").Value;
             string row = Regex.Matches(table, "<tr[\\s\\S]*?</tr>").Select(m => m.Value).FirstOrDefault(r => r.Contains(">" + cellText + "<") || r.Contains("value=\"" + cellText + "\""));
             Assert.True(row != null, cellText + " not in " + grid);
-            return Regex.Match(row, command + "\\$\\d+").Value;
+            return row;
         }
+
+        /// <summary>The __doPostBack argument of a command link (Edit, Delete) in the grid row that holds this cell text.</summary>
+        public string RowCommand(string grid, string cellText, string command) => Regex.Match(Row(grid, cellText), command + "\\$\\d+").Value;
 
         /// <summary>The names of the text boxes of the grid row in edit mode, in column order.</summary>
         public string[] EditBoxes(string grid) =>
