@@ -1,10 +1,13 @@
 // Stand-in for Microsoft.AspNet.FriendlyUrls, which NuGet does not serve here: only the members that
 // RouteConfig and ViewSwitcher call. It routes extensionless URLs to their .aspx pages and records the
-// view (Mobile or Desktop) asked for through the route "AspNet.FriendlyUrls.SwitchView".
+// view (Mobile or Desktop) asked for through the route "AspNet.FriendlyUrls.SwitchView"; in the mobile
+// view, its module (registered in Web.config) renders a page whose master is X.Master with X.Mobile.Master.
 using System;
 using System.Web;
 using System.Web.Hosting;
 using System.Web.Routing;
+using System.Web.UI;
+using Microsoft.AspNet.FriendlyUrls.Resolvers;
 
 namespace Microsoft.AspNet.FriendlyUrls
 {
@@ -16,6 +19,33 @@ namespace Microsoft.AspNet.FriendlyUrls
     public class FriendlyUrlSettings
     {
         public RedirectMode AutoRedirectMode { get; set; }
+    }
+
+    public class FriendlyUrlsModule : IHttpModule
+    {
+        public void Init(HttpApplication application)
+        {
+            application.PreRequestHandlerExecute += (sender, e) =>
+            {
+                HttpContext context = ((HttpApplication)sender).Context;
+                if (context.Handler is Page page && WebFormsFriendlyUrlResolver.IsMobileView(new HttpContextWrapper(context)))
+                {
+                    page.PreInit += (s, a) =>
+                    {
+                        string master = page.MasterPageFile;
+                        string mobile = master == null ? null : master.Substring(0, master.Length - ".Master".Length) + ".Mobile.Master";
+                        if (mobile != null && master.EndsWith(".Master") && HostingEnvironment.VirtualPathProvider.FileExists(mobile))
+                        {
+                            page.MasterPageFile = mobile;
+                        }
+                    };
+                }
+            };
+        }
+
+        public void Dispose()
+        {
+        }
     }
 
     public static class RouteCollectionExtensions

@@ -69,13 +69,19 @@ namespace CyvoVia.Tests
 
         public Browser(string baseUrl, string user)
         {
-            client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(baseUrl) };
+            client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false }) { BaseAddress = new Uri(baseUrl) };
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":x")));
         }
 
-        public HttpResponseMessage Get(string url)
+        public HttpResponseMessage Get(string url) => Read(client.GetAsync(url).Result);
+
+        /// <summary>Follows redirects with the credentials (HttpClient drops them on its own redirects) and reads the page.</summary>
+        private HttpResponseMessage Read(HttpResponseMessage response)
         {
-            var response = client.GetAsync(url).Result;
+            while (response.StatusCode == HttpStatusCode.Found)
+            {
+                response = client.GetAsync(new Uri(response.RequestMessage.RequestUri, response.Headers.Location)).Result;
+            }
             Html = response.Content.ReadAsStringAsync().Result;
             Url = response.RequestMessage.RequestUri.PathAndQuery;
             return response;
@@ -152,10 +158,7 @@ namespace CyvoVia.Tests
         public HttpResponseMessage Post(HttpContent content)
         {
             string action = WebUtility.HtmlDecode(Attribute(Regex.Match(Html, "<form[^>]*>").Value, "action"));
-            var response = client.PostAsync(new Uri(new Uri(client.BaseAddress, Url), action), content).Result;
-            Html = response.Content.ReadAsStringAsync().Result;
-            Url = response.RequestMessage.RequestUri.PathAndQuery;
-            return response;
+            return Read(client.PostAsync(new Uri(new Uri(client.BaseAddress, Url), action), content).Result);
         }
 
         public static string Attribute(string tag, string name)
