@@ -56,7 +56,8 @@ namespace CyvoVia.Tests
 
             root.PostBack(root.Name("GridView1"), row);
             Assert.DoesNotContain(server, root.Html);
-            Assert.DoesNotContain(server, site.As("root").Get("/Config").Content.ReadAsStringAsync().Result);
+            root.Get("/Config");
+            Assert.DoesNotContain(server, root.Html);
         }
 
         [Fact]

@@ -29,7 +29,8 @@ namespace CyvoVia.Tests
                 Assert.Contains("Mobile view | <a href=\"/__FriendlyUrls_SwitchView/Desktop/True?ReturnUrl=", root.Html);
                 Assert.Contains(">Switch to Desktop</a>", root.Html);
             }
-            Assert.Contains("IT Search - Config", root.Get("/Config").Content.ReadAsStringAsync().Result);
+            root.Get("/Config");
+            Assert.Contains("IT Search - Config", root.Html);
 
             root.Get(WebUtility.HtmlDecode(Regex.Match(root.Html, "<a href=\"([^\"]*)\">Switch to Desktop").Groups[1].Value));
             Assert.Equal("/Config", root.Url);
