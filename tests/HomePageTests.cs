@@ -30,6 +30,7 @@ namespace CyvoVia.Tests
             Assert.Contains("href=\"ErrorLogViewer\"", root.Html);
             Assert.Contains("href=\"ActiveUsers\"", root.Html);
             Assert.Matches(@"Version \d+\.\d+\.\d+\.\d+ - Copyright", root.Text);
+            Assert.Contains("id=\"ctl00_HyperLinkVersion\" href=\"https://www.product-home.example\"", root.Html);
         }
 
         [Fact]
