@@ -33,10 +33,13 @@ namespace Microsoft.AspNet.FriendlyUrls
                     page.PreInit += (s, a) =>
                     {
                         string master = page.MasterPageFile;
-                        string mobile = master == null ? null : master.Substring(0, master.Length - ".Master".Length) + ".Mobile.Master";
-                        if (mobile != null && master.EndsWith(".Master") && HostingEnvironment.VirtualPathProvider.FileExists(mobile))
+                        if (master != null && master.EndsWith(".Master"))
                         {
-                            page.MasterPageFile = mobile;
+                            string mobile = master.Substring(0, master.Length - ".Master".Length) + ".Mobile.Master";
+                            if (HostingEnvironment.VirtualPathProvider.FileExists(mobile))
+                            {
+                                page.MasterPageFile = mobile;
+                            }
                         }
                     };
                 }
