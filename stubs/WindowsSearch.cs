@@ -16,10 +16,7 @@ namespace System.Data.OleDb
     {
         public OleDbConnection(string connectionString)
         {
-            ConnectionString = connectionString;
         }
-
-        public string ConnectionString { get; }
 
         public void Open()
         {
@@ -46,12 +43,9 @@ namespace System.Data.OleDb
         public OleDbCommand(string commandText, OleDbConnection connection)
         {
             CommandText = commandText;
-            Connection = connection;
         }
 
         public string CommandText { get; set; }
-
-        public OleDbConnection Connection { get; set; }
 
         public OleDbDataReader ExecuteReader()
         {
