@@ -15,12 +15,14 @@ using Xunit;
 
 namespace CyvoVia.Tests
 {
-    /// <summary>Starts serve.sh (the built site) on a free port with a fresh database, and stops it after.</summary>
+    /// <summary>Starts serve.sh (the built site) on a free port with a fresh database, and stops it after.
+    /// The site's own database and logo wait in App_Data meanwhile and are put back after.</summary>
     public class SiteFixture : IDisposable
     {
         public string Root { get; }
         public string BaseUrl { get; }
         private readonly Process server;
+        private readonly string database, resources;
 
         public SiteFixture()
         {
@@ -29,8 +31,10 @@ namespace CyvoVia.Tests
             {
                 Root = Path.GetDirectoryName(Root);
             }
-            File.Delete(Path.Combine(Root, "src", "App_Data", "sqlconfig.db"));
-            if (Directory.Exists(Path.Combine(Root, "src", "Resources"))) Directory.Delete(Path.Combine(Root, "src", "Resources"), true);
+            database = Path.Combine(Root, "src", "App_Data", "sqlconfig.db");
+            resources = Path.Combine(Root, "src", "Resources");
+            if (File.Exists(database)) File.Move(database, Kept(database));
+            if (Directory.Exists(resources)) Directory.Move(resources, Kept(resources));
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -50,10 +54,16 @@ namespace CyvoVia.Tests
 
         public Browser As(string user) => new Browser(BaseUrl, user);
 
+        private string Kept(string path) => Path.Combine(Root, "src", "App_Data", Path.GetFileName(path) + ".kept");
+
         public void Dispose()
         {
             Process.Start("kill", "-TERM " + server.Id).WaitForExit();
             if (!server.WaitForExit(15000)) server.Kill(true);
+            File.Delete(database);
+            if (Directory.Exists(resources)) Directory.Delete(resources, true);
+            if (File.Exists(Kept(database))) File.Move(Kept(database), database);
+            if (Directory.Exists(Kept(resources))) Directory.Move(Kept(resources), resources);
         }
     }
 
