@@ -97,7 +97,7 @@ namespace CyvoVia
 
                     bool isOK = true;
 
-                    using (SQLiteCommand cmd = new SQLiteCommand(@"SELECT FriendlyName, ADGroupName, Description FROM NamedTags WHERE Tag LIKE :Tag", conn))
+                    using (SQLiteCommand cmd = new SQLiteCommand(@"SELECT FriendlyName, ADGroupName, Description FROM NamedTags WHERE Tag = :Tag COLLATE NOCASE", conn))
                     {
                         cmd.Parameters.Add("Tag", DbType.String).Value = t;
                         using (SQLiteDataReader rdr = cmd.ExecuteReader())
@@ -205,7 +205,7 @@ namespace CyvoVia
                     }
                     else
                     {
-                        hl.NavigateUrl = @"./Provider.aspx?tag=" + GridView1.Rows[i].Cells[3].Text.ToString();
+                        hl.NavigateUrl = @"./Provider.aspx?tag=" + HttpUtility.UrlEncode(HttpUtility.HtmlDecode(GridView1.Rows[i].Cells[3].Text.ToString()));
                     }
 
                     hl.Text = GridView1.Rows[i].Cells[0].Text.ToString();

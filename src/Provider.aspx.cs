@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 using System.Data.Common;
 using System.Web;
+using System.Security;
 
 namespace CyvoVia
 {
@@ -45,7 +46,7 @@ namespace CyvoVia
             if (Request.QueryString["tag"] != null)
             {
                 thistag = Request.QueryString["tag"].ToString();
-                suburi = suburi + "tag=" + Request.QueryString["tag"].ToString() + "&";
+                suburi = suburi + "tag=" + HttpUtility.UrlEncode(Request.QueryString["tag"].ToString()) + "&";
             }
 
             //Create  Element: Url
@@ -70,7 +71,7 @@ namespace CyvoVia
                 {
                     conn.Open();
                     using (System.Data.SQLite.SQLiteCommand cmd = new System.Data.SQLite.SQLiteCommand
-                        ("SELECT FriendlyName,Description FROM NamedTags WHERE Tag LIKE @tag", conn))
+                        ("SELECT FriendlyName,Description FROM NamedTags WHERE Tag = @tag COLLATE NOCASE", conn))
                     {
                         cmd.Parameters.AddWithValue("@tag", thistag);
                         using (System.Data.SQLite.SQLiteDataReader reader = cmd.ExecuteReader())
@@ -99,9 +100,9 @@ namespace CyvoVia
 
 
             string strData = "<OpenSearchDescription xmlns=\"http://a9.com/-/spec/opensearch/1.1/\" xmlns:ms-ose=\"http://schemas.microsoft.com/opensearchext/2009/\">";
-            strData = strData + "\n\r<ShortName>" + shortname + "</ShortName>";
-            strData = strData + "\n\r    <Description>" + strdesription + "</Description>";
-            strData = strData + "\n\r    <Tags>" + thistag + "</Tags>";
+            strData = strData + "\n\r<ShortName>" + SecurityElement.Escape(shortname) + "</ShortName>";
+            strData = strData + "\n\r    <Description>" + SecurityElement.Escape(strdesription) + "</Description>";
+            strData = strData + "\n\r    <Tags>" + SecurityElement.Escape(thistag) + "</Tags>";
             strData = strData + "\n\r    <Url type=\"application/rss+xml\" template=\"" + Request.Url.Scheme + "://" + Request.Url.Authority + "/Search.aspx?" + suburi.Replace("&", "&amp;") + "searchTerms={searchTerms}&amp;count=1&amp;startIndex={startIndex}\"></Url>";
             strData = strData + "\n\r    <ms-ose:MaximumResultCount>9999</ms-ose:MaximumResultCount>";
 

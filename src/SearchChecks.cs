@@ -82,16 +82,22 @@ namespace CyvoVia {
                             if (colRules.Count > 0) {
                                 try {
                                     foreach (FileSystemAccessRule wRule in colRules) {
-                                        // A rule already matched this session grants access before
-                                        // any deny check. Deny rules are never weighed against
-                                        // allow rules.
+                                        // Rules are weighed in ACL order: a deny entry with ReadData
+                                        // for the caller or one of its groups refuses access.
+                                        if (wRule.AccessControlType == AccessControlType.Deny) {
+                                            if ((wRule.FileSystemRights & FileSystemRights.ReadData) > 0 && new WindowsPrincipal(ident).IsInRole(wRule.IdentityReference.Value)) {
+                                                break;
+                                            }
+                                            continue;
+                                        }
+                                        // An allow rule already matched this session grants access.
                                         if (Global.GetMySessionVariables(SessionID).KnownGoodAuthRule(wRule)) {
                                             Result = true;
                                             break;
                                         }
                                         if (Global.GetMySessionVariables(SessionID).KnownBadAuthRule(wRule) == false) {
-                                            // Deny entries are skipped, not enforced. Only allow
-                                            // entries that include ReadData can grant access.
+                                            // Only allow entries that include ReadData can grant
+                                            // access.
                                             if (wRule.AccessControlType != AccessControlType.Deny) 
                                             {
                                                 if ((wRule.FileSystemRights & FileSystemRights.ReadData) > 0) {

@@ -200,7 +200,7 @@ namespace CyvoVia
             XmlElement channel = doc.CreateElement("channel");
             root.AppendChild(channel);
 
-            XmlElement title = doc.CreateElement("Title");
+            XmlElement title = doc.CreateElement("title");
             title.InnerText = "Search Results";
             channel.AppendChild(title);
 
@@ -792,7 +792,7 @@ namespace CyvoVia
                                                     }
 
 
-                                                    TagsCriteria = " AND System.Keywords LIKE '%" + sTag + "%' ";
+                                                    TagsCriteria = " AND System.Keywords LIKE '%" + sTag.Replace("*", "%") + "%' ";
                                                     SearchString = SearchString.Replace("tags:" + sTag, "");
                                                 }
 
@@ -822,19 +822,21 @@ namespace CyvoVia
                                                                     {
                                                                         if (dt_DB.Rows.Count > 0)
                                                                         {
-                                                                            foreach (DataRow r in dt_DB.Select("System.ItemPathDisplay LIKE '" + Prefix + "%'"))
+                                                                            foreach (DataRow r in dt_DB.Select("System.ItemPathDisplay LIKE '" + Regex.Replace(Prefix, @"[\[\]*%]", "[$0]").Replace("'", "''") + "%'"))
                                                                             {
                                                                                 r.Delete();
                                                                                 Redo = true;
                                                                             }
                                                                         }
                                                                     }
-
-                                                                    Global.GetMySessionVariables(Session.SessionID).FreezeKnownBadPaths(false);
                                                                 }
                                                                 catch (Exception ex)
                                                                 {
                                                                     DB.ErrorHandler(ex, "", "cleanup dt", BaseSearchPathUNC);
+                                                                }
+                                                                finally
+                                                                {
+                                                                    Global.GetMySessionVariables(Session.SessionID).FreezeKnownBadPaths(false);
                                                                 }
                                                             }
 
@@ -864,7 +866,7 @@ namespace CyvoVia
                                                                         XmlElement linkitem = doc.CreateElement("link");
                                                                         item.AppendChild(linkitem);
                                                                         string RealLinkAddress = GetStringValueFromField(dtr_DB, "System.ItemUrl");
-                                                                        RealLinkAddress = Regex.Replace(RealLinkAddress.Replace("$", "").Replace("'", ""), BaseSearchPathURL.Replace("$", "").Replace("'", ""), dtr["ClientPath"].ToString(), RegexOptions.IgnoreCase).Replace("\\", "/").Replace(" ", "%20");
+                                                                        RealLinkAddress = Regex.Replace(RealLinkAddress.Replace("$", "").Replace("'", ""), Regex.Escape(BaseSearchPathURL.Replace("$", "").Replace("'", "")), dtr["ClientPath"].ToString(), RegexOptions.IgnoreCase).Replace("\\", "/").Replace(" ", "%20");
                                                                         RealLinkAddress = RealLinkAddress.Replace(BaseSearchPathURL.Replace("$", "").Replace("'", ""), dtr["ClientPath"].ToString());
                                                                         if (!RealLinkAddress.Contains("file://"))
                                                                         {

@@ -42,6 +42,13 @@ namespace CyvoVia.Tests
             return XDocument.Parse(browser.Html).Descendants("item").ToArray();
         }
 
+        /// <summary>The text of these elements of the downloaded .osdx, or the template of its Url.</summary>
+        private static string[] Osdx(Browser browser, params string[] names)
+        {
+            XElement osdx = XDocument.Parse(browser.Html).Root;
+            return names.Select(n => osdx.Element(osdx.Name.Namespace + n)).Select(e => (string)e.Attribute("template") ?? e.Value).ToArray();
+        }
+
         private string[] Titles(string terms) => Search(terms).Select(i => (string)i.Element("title")).OrderBy(t => t).ToArray();
 
         [Fact]
@@ -52,9 +59,14 @@ namespace CyvoVia.Tests
             var response = root.Get("/Provider.aspx?tag=" + tag);
             Assert.Equal("attachment", response.Content.Headers.ContentDisposition.DispositionType);
             Assert.Equal("ITSearchProvider" + tag + ".osdx", response.Content.Headers.ContentDisposition.FileName);
-            Assert.Contains("<ShortName>IT Search - Team files</ShortName>", root.Html);
-            Assert.Contains("<Description>The team's share</Description>", root.Html);
+            Assert.Equal(new[] { "IT Search - Team files", "The team's share", tag }, Osdx(root, "ShortName", "Description", "Tags"));
             Assert.Contains("template=\"" + site.BaseUrl + "/Search.aspx?tag=" + tag + "&amp;searchTerms={searchTerms}&amp;count=1&amp;startIndex={startIndex}\"", root.Html);
+
+            // Markup characters of a tag and its names stay text, and the tag stays one value of the feed's URL.
+            ConfigTests.AddNamedTag(site, tag + "&d", "R&D files", "Research & development", "");
+            root.Get("/Provider.aspx?tag=" + Uri.EscapeDataString(tag + "&d"));
+            Assert.Equal(new[] { "IT Search - R&D files", "Research & development", tag + "&d" }, Osdx(root, "ShortName", "Description", "Tags"));
+            Assert.Equal(site.BaseUrl + "/Search.aspx?tag=" + tag + "%26d&searchTerms={searchTerms}&count=1&startIndex={startIndex}", Osdx(root, "Url").Single());
 
             Assert.Equal("ITSearchProviderGodMode.osdx", root.Get("/Provider.aspx?GodMode=enabled").Content.Headers.ContentDisposition.FileName);
             Assert.Contains("<ShortName>IT Search - God Mode</ShortName>", root.Html);
