@@ -32,40 +32,43 @@ namespace CyvoVia
             dt.Columns.Add("LastAccessed", typeof(System.String));
             dt.Columns.Add("SearchTerms", typeof(System.String));
 
-            foreach (Global.ClsCustomSessionVariables vars in Global.colCustomSessionVariables)
+            lock (Global.colCustomSessionVariables)
             {
-                DataRow dr = dt.NewRow();
-                dr["Username"] = vars.ThisUserName;
-                dr["SessionSince"] = vars.FirstAccessed.ToString();
-                dr["SessionIDs"] = vars.SessionIDs.Count();
-                dr["ErrorCount"] = vars.ErrorCount;
-
-                try
+                foreach (Global.ClsCustomSessionVariables vars in Global.colCustomSessionVariables)
                 {
-                    foreach (Global.ClsCustomSessionVariables.TableAndCommand tc in vars.colTableAndCommand)
+                    DataRow dr = dt.NewRow();
+                    dr["Username"] = vars.ThisUserName;
+                    dr["SessionSince"] = vars.FirstAccessed.ToString();
+                    dr["SessionIDs"] = vars.SessionIDs.Count();
+                    dr["ErrorCount"] = vars.ErrorCount;
+
+                    try
                     {
-                        if (dr["SourceIPs"].ToString().Length > 0) { dr["SourceIPs"] = dr["SourceIPs"] + "<br />\r\n"; }
-                        dr["SourceIPs"] = dr["SourceIPs"] + tc.ClientIP;
+                        foreach (Global.ClsCustomSessionVariables.TableAndCommand tc in vars.colTableAndCommand)
+                        {
+                            if (dr["SourceIPs"].ToString().Length > 0) { dr["SourceIPs"] = dr["SourceIPs"] + "<br />\r\n"; }
+                            dr["SourceIPs"] = dr["SourceIPs"] + tc.ClientIP;
 
-                        if (dr["GodMode"].ToString().Length > 0) { dr["GodMode"] = dr["GodMode"] + "<br />\r\n"; }
-                        dr["GodMode"] = dr["GodMode"] + tc.GodMode.ToString();
+                            if (dr["GodMode"].ToString().Length > 0) { dr["GodMode"] = dr["GodMode"] + "<br />\r\n"; }
+                            dr["GodMode"] = dr["GodMode"] + tc.GodMode.ToString();
 
-                        if (dr["FirstAccessed"].ToString().Length > 0) { dr["Tag"] = dr["Tag"] + "<br />\r\n"; }
-                        dr["Tag"] = dr["Tag"] + tc.Tag.ToString();
+                            if (dr["FirstAccessed"].ToString().Length > 0) { dr["Tag"] = dr["Tag"] + "<br />\r\n"; }
+                            dr["Tag"] = dr["Tag"] + tc.Tag.ToString();
 
-                        if (dr["FirstAccessed"].ToString().Length > 0) { dr["FirstAccessed"] = dr["FirstAccessed"] + "<br />\r\n"; }
-                        dr["FirstAccessed"] = dr["FirstAccessed"] + tc.FirstAccessed.ToString();
+                            if (dr["FirstAccessed"].ToString().Length > 0) { dr["FirstAccessed"] = dr["FirstAccessed"] + "<br />\r\n"; }
+                            dr["FirstAccessed"] = dr["FirstAccessed"] + tc.FirstAccessed.ToString();
 
-                        if (dr["LastAccessed"].ToString().Length > 0) { dr["LastAccessed"] = dr["LastAccessed"] + "<br />\r\n"; }
-                        dr["LastAccessed"] = dr["LastAccessed"] + tc.LastAccessed.ToString();
+                            if (dr["LastAccessed"].ToString().Length > 0) { dr["LastAccessed"] = dr["LastAccessed"] + "<br />\r\n"; }
+                            dr["LastAccessed"] = dr["LastAccessed"] + tc.LastAccessed.ToString();
 
-                        if (dr["SearchTerms"].ToString().Length > 0) { dr["SearchTerms"] = dr["SearchTerms"] + "<br />\r\n"; }
-                        dr["SearchTerms"] = dr["SearchTerms"] + tc.SearchTerms.ToString();
+                            if (dr["SearchTerms"].ToString().Length > 0) { dr["SearchTerms"] = dr["SearchTerms"] + "<br />\r\n"; }
+                            dr["SearchTerms"] = dr["SearchTerms"] + tc.SearchTerms.ToString();
+                        }
                     }
-                }
-                catch (Exception) {}
+                    catch (Exception) {}
 
-                dt.Rows.Add(dr);
+                    dt.Rows.Add(dr);
+                }
             }
 
             GridView1.DataSource = dt;
@@ -99,18 +102,21 @@ namespace CyvoVia
                     string username = row.Cells[1].Text.ToString();
                     System.Collections.ObjectModel.Collection<Global.ClsCustomSessionVariables> colRemoveSessions = new System.Collections.ObjectModel.Collection<Global.ClsCustomSessionVariables>();
 
-                    foreach (Global.ClsCustomSessionVariables vars in Global.colCustomSessionVariables)
+                    lock (Global.colCustomSessionVariables)
                     {
-                        if (vars.ThisUserName == username)
+                        foreach (Global.ClsCustomSessionVariables vars in Global.colCustomSessionVariables)
                         {
-                            colRemoveSessions.Add(vars);
-                            break;
+                            if (vars.ThisUserName == username)
+                            {
+                                colRemoveSessions.Add(vars);
+                                break;
+                            }
                         }
-                    }
 
-                    foreach (Global.ClsCustomSessionVariables vars in colRemoveSessions)
-                    {
-                        Global.colCustomSessionVariables.Remove(vars);
+                        foreach (Global.ClsCustomSessionVariables vars in colRemoveSessions)
+                        {
+                            Global.colCustomSessionVariables.Remove(vars);
+                        }
                     }
                 }
             }

@@ -172,15 +172,15 @@ namespace CyvoVia
                             cmd.CommandText = @"INSERT INTO ErrorLog (CreatedDate,UserName,ErrorNr,MainClass,Procedure,Area,Message,Source,StackTrace,Data) VALUES ( :createddate , :username , :errornr , :mainclass , :procedure , :area , :message , :source , :stacktrace , :data )";
 
                             cmd.Parameters.Add("createddate", DbType.DateTime).Value = DateTime.Now;
-                            cmd.Parameters.Add("username", DbType.String).Value = myUser.PadLeft(255);
+                            cmd.Parameters.Add("username", DbType.String).Value = Cut(myUser, 255);
                             cmd.Parameters.Add("errornr", DbType.String).Value = ex.HResult.ToString();
                             cmd.Parameters.Add("mainclass", DbType.String).Value = strClassName + "." + myType.Name;
                             cmd.Parameters.Add("procedure", DbType.String).Value = method.Name;
-                            cmd.Parameters.Add("area", DbType.String).Value = Area.PadLeft(255);
-                            cmd.Parameters.Add("message", DbType.String).Value = ex.Message.ToString().PadLeft(8192);
-                            cmd.Parameters.Add("source", DbType.String).Value = ex.Source.ToString().PadLeft(8192);
-                            cmd.Parameters.Add("stacktrace", DbType.String).Value = ex.StackTrace.ToString().PadLeft(8192);
-                            cmd.Parameters.Add("data", DbType.String).Value = myData.PadLeft(8192);
+                            cmd.Parameters.Add("area", DbType.String).Value = Cut(Area, 255);
+                            cmd.Parameters.Add("message", DbType.String).Value = Cut(ex.Message.ToString(), 8192);
+                            cmd.Parameters.Add("source", DbType.String).Value = Cut(ex.Source.ToString(), 8192);
+                            cmd.Parameters.Add("stacktrace", DbType.String).Value = Cut(ex.StackTrace.ToString(), 8192);
+                            cmd.Parameters.Add("data", DbType.String).Value = Cut(myData, 8192);
 
                             cmd.ExecuteNonQuery();
                         }
@@ -200,7 +200,10 @@ namespace CyvoVia
                     {
                         try
                         {
-                            Global.colCustomSessionVariables.Remove(Global.GetMySessionVariables(HttpContext.Current.Session.SessionID));
+                            lock (Global.colCustomSessionVariables)
+                            {
+                                Global.colCustomSessionVariables.Remove(Global.GetMySessionVariables(HttpContext.Current.Session.SessionID));
+                            }
                         }
                         catch (Exception)
                         {
@@ -220,6 +223,12 @@ namespace CyvoVia
 
 
     
+
+        // Keeps a value within the length of its column.
+        private static string Cut(string Value, int Length)
+        {
+            return Value.Length > Length ? Value.Substring(0, Length) : Value;
+        }
 
         public static string GetConfigParameter(string Parameter, string SubParameter)
         {
@@ -253,10 +262,13 @@ namespace CyvoVia
             {
                 conn.Open();
 
-                var v1 = new SQLiteCommand(SQL, conn).ExecuteReader();
-                while (v1.Read())
+                using (var cmd = new SQLiteCommand(SQL, conn))
+                using (var v1 = cmd.ExecuteReader())
                 {
-                    varTemp.Add(v1.GetString(0));
+                    while (v1.Read())
+                    {
+                        varTemp.Add(v1.GetString(0));
+                    }
                 }
 
                 conn.Close();

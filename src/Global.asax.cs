@@ -36,7 +36,7 @@ namespace CyvoVia
             private Collection<string> PSessionIDs = new Collection<string>();
             private string UserName;
             private int sErrorCount;
-            private bool boolWorkingInKnownBadPath = false;
+            private readonly object BadPathLock = new object();
             private DateTime dtLastAccessed = DateTime.Now;
 
             readonly DateTime sFirstAccessed = DateTime.Now;
@@ -56,66 +56,63 @@ namespace CyvoVia
             private Collection<ThisRequest> pTR = new Collection<ThisRequest>();
             public void AddBadPath(string NewPath)
             {
-                //ensures the NoAccessPaths is not being iterated - up to 1 second to get a spot
-                int Picnt = 0;
-                while (boolWorkingInKnownBadPath)
+                //waits until the NoAccessPaths is not being iterated
+                lock (BadPathLock)
                 {
-                    Picnt++;
-                    if (Picnt > 100) break;//catch
-                    System.Threading.Thread.Sleep(10);
+                    NoAccessPaths.Add(NewPath);
+                    NoAccessPaths = NoAccessPaths.Distinct().ToList();
                 }
-                NoAccessPaths.Add(NewPath);
-                NoAccessPaths = NoAccessPaths.Distinct().ToList();
 
             }
             public void FreezeKnownBadPaths(bool Freeze)
             {
-                //if true, the list with the bad paths is stable for iteration, if false, the list can be manipulted
-                boolWorkingInKnownBadPath = Freeze;
+                //if true, the list with the bad paths is stable for iteration, if false, the list can be manipulted again; the thread that froze it releases it
+                if (Freeze) System.Threading.Monitor.Enter(BadPathLock); else System.Threading.Monitor.Exit(BadPathLock);
             }
             public bool KnownBadPath(string TestPath)
             {
                 bool BadPathfound = false;
-                boolWorkingInKnownBadPath = true;
-                try
+                lock (BadPathLock)
                 {
-                    if (NoAccessPaths.Contains(TestPath))
+                    try
                     {
-                        BadPathfound = true;
-                    }
-                    else
-                    {
-                        //generate filter
-                        string[] spits = TestPath.Replace("/", "\\").Split("\\".ToCharArray());
-                        string filter = "\\\\" + spits[2] + "\\" + spits[3];
-
-                        List<string> TestPahts = NoAccessPaths.Where(a => a.StartsWith(filter)).ToList();
-
-                        if (TestPahts.Count > 0)
+                        if (NoAccessPaths.Contains(TestPath))
                         {
-                            try
+                            BadPathfound = true;
+                        }
+                        else
+                        {
+                            //generate filter
+                            string[] spits = TestPath.Replace("/", "\\").Split("\\".ToCharArray());
+                            string filter = "\\\\" + spits[2] + "\\" + spits[3];
+
+                            List<string> TestPahts = NoAccessPaths.Where(a => a.StartsWith(filter)).ToList();
+
+                            if (TestPahts.Count > 0)
                             {
-                                foreach (string Testele in TestPahts)
+                                try
                                 {
-                                    if (TestPath.StartsWith(Testele))
+                                    foreach (string Testele in TestPahts)
                                     {
-                                        BadPathfound = true;
-                                        break;
+                                        if (TestPath.StartsWith(Testele))
+                                        {
+                                            BadPathfound = true;
+                                            break;
+                                        }
                                     }
                                 }
-                            }
-                            catch (Exception exx)
-                            {
-                                DB.ErrorHandler(exx, "", "in loop", TestPath);
+                                catch (Exception exx)
+                                {
+                                    DB.ErrorHandler(exx, "", "in loop", TestPath);
+                                }
                             }
                         }
                     }
+                    catch (Exception exm)
+                    {
+                        DB.ErrorHandler(exm, "", "main", TestPath);
+                    }
                 }
-                catch (Exception exm)
-                {
-                    DB.ErrorHandler(exm, "", "main", TestPath);
-                }
-                boolWorkingInKnownBadPath = false;
                 return BadPathfound;
             }
 
@@ -190,34 +187,38 @@ namespace CyvoVia
                     StartIndex = iteration,
                     LastAccessed = DateTime.Now
                 };
-                bool boolFound = false;
-                Collection<ThisRequest> removeIt = new Collection<ThisRequest>();
-                foreach (ThisRequest Ele in pTR)
+                //requests of the same user run in parallel on one list
+                lock (pTR)
                 {
-                    //is it older than 180 sec, if so, prepare the list to delete it
-                    DateTime LastAcc = Ele.LastAccessed;
-                    if ((DateTime.Now - LastAcc).TotalSeconds >= 180)
+                    bool boolFound = false;
+                    Collection<ThisRequest> removeIt = new Collection<ThisRequest>();
+                    foreach (ThisRequest Ele in pTR)
                     {
-                        removeIt.Add(Ele);
-                        continue;
+                        //is it older than 180 sec, if so, prepare the list to delete it
+                        DateTime LastAcc = Ele.LastAccessed;
+                        if ((DateTime.Now - LastAcc).TotalSeconds >= 180)
+                        {
+                            removeIt.Add(Ele);
+                            continue;
+                        }
+                        if (Ele.ClientIP == req.UserHostAddress &&
+                                Ele.SearchTerms == SerTerms &&
+                                Ele.Tag == stag &&
+                                Ele.GodMode == bGodMode)
+                        {
+                            Ele.LastAccessed = DateTime.Now;
+                            Ele.StartIndex = iteration;
+                            NewReq = Ele;
+                            boolFound = true;
+                            break;
+                        }
                     }
-                    if (Ele.ClientIP == req.UserHostAddress &&
-                            Ele.SearchTerms == SerTerms &&
-                            Ele.Tag == stag &&
-                            Ele.GodMode == bGodMode)
+                    foreach (ThisRequest Ele in removeIt)
                     {
-                        Ele.LastAccessed = DateTime.Now;
-                        Ele.StartIndex = iteration;
-                        NewReq = Ele;
-                        boolFound = true;
-                        break;
+                        pTR.Remove(Ele);
                     }
+                    if (!boolFound) pTR.Add(NewReq);
                 }
-                foreach (ThisRequest Ele in removeIt)
-                {
-                    pTR.Remove(Ele);
-                }
-                if (!boolFound) pTR.Add(NewReq);
                 return NewReq;
             }
             public class TableAndCommand
@@ -296,19 +297,22 @@ namespace CyvoVia
             {
                 ServerName = Servername
             };
-            bool t = false;
-            foreach (ClsServerRequests CSRele in colServerRequests)
+            lock (colServerRequests)
             {
-                if (CSRele.ServerName == Servername)
+                bool t = false;
+                foreach (ClsServerRequests CSRele in colServerRequests)
                 {
-                    NewCSR = CSRele;
-                    t = true;
-                    break;
+                    if (CSRele.ServerName == Servername)
+                    {
+                        NewCSR = CSRele;
+                        t = true;
+                        break;
+                    }
                 }
-            }
-            if (!t)
-            {
-                colServerRequests.Add(NewCSR);
+                if (!t)
+                {
+                    colServerRequests.Add(NewCSR);
+                }
             }
             // break or go
             TimeSpan TSc = NewCSR.LastRequest.AddMilliseconds(500) - DateTime.Now;
@@ -316,6 +320,7 @@ namespace CyvoVia
             {
                 TimeToBreathe(TSc.Milliseconds);
             }
+            NewCSR.LastRequest = DateTime.Now;
         }
 
         public static void TimeToBreathe(int TimeInMilliseconds)
@@ -355,63 +360,68 @@ namespace CyvoVia
 
         protected void Session_End(object sender, EventArgs e)
         {
-            Collection<ClsCustomSessionVariables> toRemove = new Collection<ClsCustomSessionVariables>();
-            //removing the CustomSessionVariables and unassigned old pathes
-
-            foreach (ClsCustomSessionVariables ele in colCustomSessionVariables)
+            lock (colCustomSessionVariables)
             {
+                Collection<ClsCustomSessionVariables> toRemove = new Collection<ClsCustomSessionVariables>();
+                //removing the CustomSessionVariables and unassigned old pathes
 
-                //if this is the current user - prepare to remove the sesion id
-                if (ele.SessionIDs.Contains(Session.SessionID))
+                foreach (ClsCustomSessionVariables ele in colCustomSessionVariables)
                 {
-                    if (ele.SessionIDs.Count <= 1)
+
+                    //if this is the current user - prepare to remove the sesion id
+                    if (ele.SessionIDs.Contains(Session.SessionID))
                     {
-                        toRemove.Add(ele);
-                        break;
+                        if (ele.SessionIDs.Count <= 1)
+                        {
+                            toRemove.Add(ele);
+                            break;
+                        }
+                        else
+                        {
+                            ele.SessionIDs.Remove(Session.SessionID);
+                            break;
+                        }
                     }
                     else
                     {
-                        ele.SessionIDs.Remove(Session.SessionID);
-                        break;
+                        if (ele.LastAccessed < DateTime.Now.AddMinutes(-30))
+                        {
+                            toRemove.Add(ele);
+                        }
                     }
                 }
-                else
+                foreach (ClsCustomSessionVariables ele in toRemove)
                 {
-                    if (ele.LastAccessed < DateTime.Now.AddMinutes(-30))
+                    colCustomSessionVariables.Remove(ele);
+                }
+                //remove all out of date table\command
+                Collection<ClsCustomSessionVariables> colRemovedTAC = new Collection<ClsCustomSessionVariables>();
+                foreach (Global.ClsCustomSessionVariables ele in colCustomSessionVariables)
+                {
+                    Collection<ClsCustomSessionVariables.TableAndCommand> toRemovetable = new Collection<ClsCustomSessionVariables.TableAndCommand>();
+                    foreach (ClsCustomSessionVariables.TableAndCommand t in ele.colTableAndCommand)
                     {
-                        toRemove.Add(ele);
+                        if (t.LastAccessed.AddMinutes(Session.Timeout + 1) < DateTime.Now)
+                        {
+                            toRemovetable.Add(t);
+                        }
                     }
-                }
-            }
-            foreach (ClsCustomSessionVariables ele in toRemove)
-            {
-                colCustomSessionVariables.Remove(ele);
-            }
-            //remove all out of date table\command
-            Collection<ClsCustomSessionVariables> colRemovedTAC = new Collection<ClsCustomSessionVariables>();
-            foreach (Global.ClsCustomSessionVariables ele in colCustomSessionVariables)
-            {
-                Collection<ClsCustomSessionVariables.TableAndCommand> toRemovetable = new Collection<ClsCustomSessionVariables.TableAndCommand>();
-                foreach (ClsCustomSessionVariables.TableAndCommand t in ele.colTableAndCommand)
-                {
-                    if (t.LastAccessed.AddMinutes(Session.Timeout + 1) < DateTime.Now)
+                    foreach (ClsCustomSessionVariables.TableAndCommand t in toRemovetable)
                     {
-                        toRemovetable.Add(t);
+                        ele.colTableAndCommand.Remove(t);
+                        t.CurrentOLECmd.Dispose();
+                        t.CurrentDataTable.Dispose();
                     }
-                }
-                foreach (ClsCustomSessionVariables.TableAndCommand t in toRemovetable)
-                {
-                    ele.colTableAndCommand.Remove(t);
-                }
-                if (ele.LastAccessed.AddMinutes(Session.Timeout + 1) < DateTime.Now && ele.colTableAndCommand.Count() <= 0)
-                {
-                    colRemovedTAC.Add(ele);
-                }
+                    if (ele.LastAccessed.AddMinutes(Session.Timeout + 1) < DateTime.Now && ele.colTableAndCommand.Count() <= 0)
+                    {
+                        colRemovedTAC.Add(ele);
+                    }
 
-            }
-            foreach (ClsCustomSessionVariables ele in colRemovedTAC)
-            {
-                colCustomSessionVariables.Remove(ele);//removed the session entries older than timeout
+                }
+                foreach (ClsCustomSessionVariables ele in colRemovedTAC)
+                {
+                    colCustomSessionVariables.Remove(ele);//removed the session entries older than timeout
+                }
             }
         }
 
@@ -426,35 +436,38 @@ namespace CyvoVia
         public static ClsCustomSessionVariables GetMySessionVariables(string ThisID)
         {
             ClsCustomSessionVariables CurrSesVar = null;
-            foreach (ClsCustomSessionVariables Ele in colCustomSessionVariables)
+            lock (colCustomSessionVariables)
             {
-                //found this session in the collection
-                if (Ele.SessionIDs.Contains(ThisID))
+                foreach (ClsCustomSessionVariables Ele in colCustomSessionVariables)
                 {
-                    Ele.LastAccessed = DateTime.Now;
-                    CurrSesVar = Ele;
-                    break;
-                }
-                else
-                {
-                    //maybe the same user - then add the new session id and reset last use
-                    if (Ele.ThisUserName == HttpContext.Current.User.Identity.Name)
+                    //found this session in the collection
+                    if (Ele.SessionIDs.Contains(ThisID))
                     {
                         Ele.LastAccessed = DateTime.Now;
-                        Ele.SessionIDs.Add(ThisID);
                         CurrSesVar = Ele;
                         break;
                     }
+                    else
+                    {
+                        //maybe the same user - then add the new session id and reset last use
+                        if (Ele.ThisUserName == HttpContext.Current.User.Identity.Name)
+                        {
+                            Ele.LastAccessed = DateTime.Now;
+                            Ele.SessionIDs.Add(ThisID);
+                            CurrSesVar = Ele;
+                            break;
+                        }
+                    }
                 }
-            }
-            if (CurrSesVar == null)
-            {
-                //No session here, create one to set in global variable
-                ClsCustomSessionVariables NewSesVar = new ClsCustomSessionVariables();
-                NewSesVar.SessionIDs.Add(ThisID);
-                NewSesVar.ThisUserName = HttpContext.Current.User.Identity.Name;
-                colCustomSessionVariables.Add(NewSesVar);
-                CurrSesVar = NewSesVar;
+                if (CurrSesVar == null)
+                {
+                    //No session here, create one to set in global variable
+                    ClsCustomSessionVariables NewSesVar = new ClsCustomSessionVariables();
+                    NewSesVar.SessionIDs.Add(ThisID);
+                    NewSesVar.ThisUserName = HttpContext.Current.User.Identity.Name;
+                    colCustomSessionVariables.Add(NewSesVar);
+                    CurrSesVar = NewSesVar;
+                }
             }
             return CurrSesVar;
         }

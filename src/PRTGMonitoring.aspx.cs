@@ -37,15 +37,18 @@ namespace CyvoVia
                 //in colSVC stecken die aktuell zugeordneten SessionIDs - zählt man die, bekommt man die Anzahl der laufenden Sessions.
                 //für alle Sessions zählt man die Errors, die wegen fehlender ACCESS verursacht wurde - zum finden kaputter Pfade
                 //count open session
-                foreach (Global.ClsCustomSessionVariables sesvar in Global.colCustomSessionVariables)
+                lock (Global.colCustomSessionVariables)
                 {
-                    currentsessions = currentsessions + 1;
-                    currentSid = currentSid + sesvar.SessionIDs.Count();
-                    currentErrors = currentErrors + sesvar.ErrorCount;
+                    foreach (Global.ClsCustomSessionVariables sesvar in Global.colCustomSessionVariables)
+                    {
+                        currentsessions = currentsessions + 1;
+                        currentSid = currentSid + sesvar.SessionIDs.Count();
+                        currentErrors = currentErrors + sesvar.ErrorCount;
 
-                    currenttac = currenttac + sesvar.colTableAndCommand.Count();
+                        currenttac = currenttac + sesvar.colTableAndCommand.Count();
 
 
+                    }
                 }
             }
             catch (Exception)
@@ -59,7 +62,7 @@ namespace CyvoVia
                     conn.Open();
                     //in the LOG zählen, die vom Heute sind
                     using (System.Data.SQLite.SQLiteCommand cmd = new System.Data.SQLite.SQLiteCommand
-                        ("SELECT COUNT(CreatedDate) AS MyCount FROM ErrorLog WHERE Cast((JulianDay('now') - JulianDay(createddate)) AS INTEGER) = 0", conn))
+                        ("SELECT COUNT(CreatedDate) AS MyCount FROM ErrorLog WHERE date(CreatedDate) = date('now', 'localtime')", conn))
                     {
                         using (System.Data.SQLite.SQLiteDataReader reader = cmd.ExecuteReader())
                         {
@@ -202,7 +205,12 @@ namespace CyvoVia
                             }
                         }
                     }
-                    catch (Exception) { }
+                    catch (Exception ex)
+                    {
+                        // An unreadable validation counts as an error, not as a healthy run.
+                        errlvl = (int)Validation.ValidationStatus.StatusType.error;
+                        errmsg = ex.Message;
+                    }
                     conn.Close();
                 }
                 
@@ -236,7 +244,7 @@ namespace CyvoVia
                 xmleightmaxlt.InnerText = "2";
                 xmleight.AppendChild(xmleightmaxlt);
                 //Prtg Portal - 2 = error - 1 warning - 0 green
-                //Here:        2 = error - 1=warning - 0=green
+                //Here:        3 = error - 2=warning - 1=ok, 0=not validated (shown as 1)
                 XmlElement xmlechumax = myXML.CreateElement("LimitMaxWarning");
                 xmlechumax.InnerText = "1";
                 xmleight.AppendChild(xmlechumax);

@@ -115,11 +115,12 @@ namespace CyvoVia {
                                     // A failed parse sets LastCheck to DateTime.MinValue, not to
                                     // now, so that row counts as stale.
                                     DateTime.TryParse(r["LastCheck"].ToString(), out LastCheck);
-                                    int Interval = 60 * 24;
-                                    // A missing or non-numeric setting makes TryParse set Interval
-                                    // to 0, not the 1440-minute (one day) default, so every call
-                                    // revalidates.
-                                    int.TryParse(DB.GetConfigParameter("Monitoring", "Validation Interval"), out Interval);
+                                    int Interval;
+                                    // A missing or non-numeric setting falls back to the 1440-minute
+                                    // (one day) default.
+                                    if (!int.TryParse(DB.GetConfigParameter("Monitoring", "Validation Interval"), out Interval)) {
+                                        Interval = 60 * 24;
+                                    }
                                     if (LastCheck.AddMinutes(Interval) > DateTime.Now) {
                                         ReValidate = false;
                                     }
@@ -194,9 +195,8 @@ namespace CyvoVia {
                             }
 
 
-                            // Length is never negative, so this holds for every row and the checks
-                            // below run even with empty fields.
-                            if (r["ServerName"].ToString().Length >= 0 && r["ShareName"].ToString().Length >= 0) {
+                            // A row with an empty server or share is not probed.
+                            if (r["ServerName"].ToString().Length > 0 && r["ShareName"].ToString().Length > 0) {
 
                                 // Any dot in the server name is treated as a domain suffix and the
                                 // share is not probed.
@@ -259,7 +259,7 @@ namespace CyvoVia {
 
                                         try {
 
-                                            OleDbConnection oCon = new OleDbConnection(@"Provider=Search.CollatorDSO;Extended Properties='Application=Windows'");
+                                            using OleDbConnection oCon = new OleDbConnection(@"Provider=Search.CollatorDSO;Extended Properties='Application=Windows'");
                                             oCon.Open();
 
                                             // Scope uses a forward-slash file URL; quotes are
@@ -269,13 +269,14 @@ namespace CyvoVia {
                                             // The server name selects the remote catalog as
                                             // <server>.SYSTEMINDEX. The grouped COUNT puts the
                                             // total in column 2, read below.
-                                            OleDbCommand oComm = new OleDbCommand("GROUP ON System.AcquisitionID [0] AGGREGATE COUNT() as 'Total' OVER (SELECT System.AcquisitionID FROM " + r["ServerName"].ToString().Replace("'", "''") + ".SYSTEMINDEX WHERE Scope = '" + sysindexScope + "/')", oCon);
-                                            OleDbDataReader oReader = oComm.ExecuteReader();
+                                            using OleDbCommand oComm = new OleDbCommand("GROUP ON System.AcquisitionID [0] AGGREGATE COUNT() as 'Total' OVER (SELECT System.AcquisitionID FROM " + r["ServerName"].ToString().Replace("'", "''") + ".SYSTEMINDEX WHERE Scope = '" + sysindexScope + "/')", oCon);
+                                            using OleDbDataReader oReader = oComm.ExecuteReader();
 
 
                                             // The first row's return value is not checked, so no
                                             // rows means the column read throws and the index is
-                                            // reported as not accessible.
+                                            // reported as not accessible; the using declarations
+                                            // close the reader, command and connection either way.
                                             oReader.Read();
 
                                             Result += WriteValidationLine(r["Id"].ToString(), "......known index entries: " + oReader[2], vc.Ok());

@@ -26,7 +26,7 @@ namespace CyvoVia {
             {
                 // The route carries the target view; ReturnUrl is URL-encoded so the raw path with
                 // its own query string comes back intact after switching.
-                string switchViewUrl = GetRouteUrl(switchViewRouteName, new { newView = AlternateView, newWindow = true });
+                string switchViewUrl = GetRouteUrl(switchViewRouteName, new { view = AlternateView, __FriendlyUrls_SwitchViews = true });
                 switchViewUrl += "?ReturnUrl=" + HttpUtility.UrlEncode(Request.RawUrl);
                 SwitchUrl = switchViewUrl;
             }

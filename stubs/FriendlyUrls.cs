@@ -57,7 +57,7 @@ namespace Microsoft.AspNet.FriendlyUrls
 
         public static void EnableFriendlyUrls(this RouteCollection routes, FriendlyUrlSettings settings)
         {
-            routes.Add("AspNet.FriendlyUrls.SwitchView", new Route("__FriendlyUrls_SwitchView/{newView}/{newWindow}", new SwitchViewRouteHandler()));
+            routes.Add("AspNet.FriendlyUrls.SwitchView", new Route("__FriendlyUrls_SwitchView/{view}", new RouteValueDictionary { { "__FriendlyUrls_SwitchViews", true } }, new SwitchViewRouteHandler()));
             routes.Add(new ExtensionlessRoute());
         }
 
@@ -91,7 +91,7 @@ namespace Microsoft.AspNet.FriendlyUrls
 
             public void ProcessRequest(HttpContext context)
             {
-                string view = (string)context.Request.RequestContext.RouteData.Values["newView"];
+                string view = (string)context.Request.RequestContext.RouteData.Values["view"];
                 context.Response.Cookies.Add(new HttpCookie(ViewCookie, view) { Path = "/" });
                 string returnUrl = context.Request.QueryString["ReturnUrl"];
                 context.Response.Redirect(string.IsNullOrEmpty(returnUrl) || !returnUrl.StartsWith("/") ? "~/" : returnUrl);

@@ -169,6 +169,8 @@ namespace CyvoVia.Tests
                 prtg = Monitoring(root);
                 Assert.Equal(2, Value(prtg, "Validation Status"));
                 Assert.Equal(1440, (int)Channel(prtg, "Validation age (minutes)").Element("LimitMaxError"));
+                SetSetting(root, "Validation Interval", "daily");
+                Assert.Equal(2, Value(Monitoring(root), "Validation Status"));
 
                 SetSetting(root, "Validation Interval", "0");
                 prtg = Monitoring(root);

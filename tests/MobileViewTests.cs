@@ -18,7 +18,7 @@ namespace CyvoVia.Tests
             Assert.Contains("ctl00_LabelVersion", root.Html);
             Assert.DoesNotContain("viewSwitcher", root.Html);
 
-            root.Get("/__FriendlyUrls_SwitchView/Mobile/True?ReturnUrl=%2fConfig");
+            root.Get("/__FriendlyUrls_SwitchView/Mobile?ReturnUrl=%2fConfig");
             Assert.Equal("/Config", root.Url);
             Assert.Contains("Switch to Desktop", root.Html);
             foreach (string page in new[] { "/Config", "/Config.aspx", "/" })
@@ -26,7 +26,7 @@ namespace CyvoVia.Tests
                 Assert.Equal(HttpStatusCode.OK, root.Get(page).StatusCode);
                 Assert.Contains("name=\"viewport\"", root.Html);
                 Assert.DoesNotContain("ctl00_LabelVersion", root.Html);
-                Assert.Contains("Mobile view | <a href=\"/__FriendlyUrls_SwitchView/Desktop/True?ReturnUrl=", root.Html);
+                Assert.Contains("Mobile view | <a href=\"/__FriendlyUrls_SwitchView/Desktop?ReturnUrl=", root.Html);
                 Assert.Contains(">Switch to Desktop</a>", root.Html);
             }
             root.Get("/Config");

@@ -119,6 +119,16 @@ namespace CyvoVia.Tests
         }
 
         [Fact]
+        public void QueriesToOneServerAreHalfASecondApart()
+        {
+            var root = site.As("root");
+            Search("report", null, root);
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            Search("figures", null, root);
+            Assert.True(watch.ElapsedMilliseconds >= 300, "the next query came after " + watch.ElapsedMilliseconds + " ms");
+        }
+
+        [Fact]
         public void TagNarrowsToItsSharesAndMissingFolderGivesNoItems()
         {
             string other = ConfigTests.Unique("share"), otherTag = ConfigTests.Unique("tag");
