@@ -290,7 +290,11 @@ namespace CyvoVia
                 xmleh.AppendChild(xmlehhmin);
 
                 int valint = 0;
-                int.TryParse(DB.GetConfigParameter("Monitoring", "Validation Interval"), out valint);
+                if (!int.TryParse(DB.GetConfigParameter("Monitoring", "Validation Interval"), out valint))
+                {
+                    //as in MonitoringReValidate, a missing or non-numeric setting means one day
+                    valint = 60 * 24;
+                }
 
                 XmlElement xmlehhminlt = myXML.CreateElement("LimitMaxError");
                 xmlehhminlt.InnerText = valint.ToString();

@@ -170,7 +170,9 @@ namespace CyvoVia.Tests
                 Assert.Equal(2, Value(prtg, "Validation Status"));
                 Assert.Equal(1440, (int)Channel(prtg, "Validation age (minutes)").Element("LimitMaxError"));
                 SetSetting(root, "Validation Interval", "daily");
-                Assert.Equal(2, Value(Monitoring(root), "Validation Status"));
+                prtg = Monitoring(root);
+                Assert.Equal(2, Value(prtg, "Validation Status"));
+                Assert.Equal(1440, (int)Channel(prtg, "Validation age (minutes)").Element("LimitMaxError"));
 
                 SetSetting(root, "Validation Interval", "0");
                 prtg = Monitoring(root);
