@@ -83,16 +83,16 @@ namespace CyvoVia
                         else
                         {
                             //generate filter
-                            string[] spits = TestPath.Replace("/", "\\").Split("\\".ToCharArray());
-                            string filter = "\\\\" + spits[2] + "\\" + spits[3];
+                            string[] splits = TestPath.Replace("/", "\\").Split("\\".ToCharArray());
+                            string filter = "\\\\" + splits[2] + "\\" + splits[3];
 
-                            List<string> TestPahts = NoAccessPaths.Where(a => a.StartsWith(filter)).ToList();
+                            List<string> SameSharePaths = NoAccessPaths.Where(a => a.StartsWith(filter)).ToList();
 
-                            if (TestPahts.Count > 0)
+                            if (SameSharePaths.Count > 0)
                             {
                                 try
                                 {
-                                    foreach (string Testele in TestPahts)
+                                    foreach (string Testele in SameSharePaths)
                                     {
                                         if (TestPath.StartsWith(Testele))
                                         {
@@ -195,8 +195,7 @@ namespace CyvoVia
                     foreach (ThisRequest Ele in pTR)
                     {
                         //is it older than 180 sec, if so, prepare the list to delete it
-                        DateTime LastAcc = Ele.LastAccessed;
-                        if ((DateTime.Now - LastAcc).TotalSeconds >= 180)
+                        if ((DateTime.Now - Ele.LastAccessed).TotalSeconds >= 180)
                         {
                             removeIt.Add(Ele);
                             continue;
@@ -289,7 +288,7 @@ namespace CyvoVia
                 }
             }
         }
-        public static void IsItTimeToBReathe(string Servername)
+        public static void IsItTimeToBreathe(string Servername)
         {
             //try to get this servers object and wait until 500 ms after its last request have passed
             //this is more a failsave, but there is no other known way to prevent to much parallel requests to the servers
@@ -299,17 +298,17 @@ namespace CyvoVia
             };
             lock (colServerRequests)
             {
-                bool t = false;
+                bool boolFound = false;
                 foreach (ClsServerRequests CSRele in colServerRequests)
                 {
                     if (CSRele.ServerName == Servername)
                     {
                         NewCSR = CSRele;
-                        t = true;
+                        boolFound = true;
                         break;
                     }
                 }
-                if (!t)
+                if (!boolFound)
                 {
                     colServerRequests.Add(NewCSR);
                 }

@@ -144,7 +144,7 @@ namespace CyvoVia
 
                     try
                     {
-                        Global.IsItTimeToBReathe(ServerName);
+                        Global.IsItTimeToBreathe(ServerName);
                         dt.Load(cmd.ExecuteReader());
                     }
                     catch (Exception ex)
