@@ -121,12 +121,12 @@ namespace CyvoVia
 
             XmlElement xmlensecond = myXML.CreateElement("result");
             RootPRTG.AppendChild(xmlensecond);
-            XmlElement xmlnot = myXML.CreateElement("channel");
-            xmlnot.InnerText = "Total active keywords";
-            xmlensecond.AppendChild(xmlnot);
-            XmlElement xmlnotval = myXML.CreateElement("value");
-            xmlnotval.InnerText = currenttac.ToString();
-            xmlensecond.AppendChild(xmlnotval);
+            XmlElement xmltac = myXML.CreateElement("channel");
+            xmltac.InnerText = "Total active keywords";
+            xmlensecond.AppendChild(xmltac);
+            XmlElement xmltacval = myXML.CreateElement("value");
+            xmltacval.InnerText = currenttac.ToString();
+            xmlensecond.AppendChild(xmltacval);
 
 
 
@@ -141,9 +141,9 @@ namespace CyvoVia
 
             XmlElement xmlefourth = myXML.CreateElement("result");
             RootPRTG.AppendChild(xmlefourth);
-            XmlElement xmluservalerr = myXML.CreateElement("channel");
-            xmluservalerr.InnerText = "Total Errors for active users";
-            xmlefourth.AppendChild(xmluservalerr);
+            XmlElement xmlerr = myXML.CreateElement("channel");
+            xmlerr.InnerText = "Total Errors for active users";
+            xmlefourth.AppendChild(xmlerr);
             XmlElement xmlerrval = myXML.CreateElement("value");
             xmlerrval.InnerText = currentErrors.ToString();
             xmlefourth.AppendChild(xmlerrval);
@@ -196,10 +196,9 @@ namespace CyvoVia
                                 {
                                     int.TryParse(reader["Result"].ToString(), out errlvl);
                                     errmsg = reader["Details"].ToString();
-                                    DateTime Checkomatim = DateTime.Now;
-                                    DateTime.TryParse(reader["LastCheck"].ToString(),out Checkomatim);
-                                    TimeSpan TD = DateTime.Now.Subtract(Checkomatim);
-                                    ErrAgeinMin = (int)TD.TotalMinutes;
+                                    DateTime LastCheck = DateTime.Now;
+                                    DateTime.TryParse(reader["LastCheck"].ToString(),out LastCheck);
+                                    ErrAgeinMin = (int)DateTime.Now.Subtract(LastCheck).TotalMinutes;
                                     break;
                                 }
                             }
@@ -232,9 +231,9 @@ namespace CyvoVia
                     xmleightval.InnerText = errlvl.ToString();
                 }
                 xmleight.AppendChild(xmleightval);
-                XmlElement xmleightmin = myXML.CreateElement("LimitMode");
-                xmleightmin.InnerText = "1";
-                xmleight.AppendChild(xmleightmin);
+                XmlElement xmleightmode = myXML.CreateElement("LimitMode");
+                xmleightmode.InnerText = "1";
+                xmleight.AppendChild(xmleightmode);
 
                 XmlElement xmleightminlt = myXML.CreateElement("LimitMinError");
                 xmleightminlt.InnerText = "1";
@@ -245,26 +244,26 @@ namespace CyvoVia
                 xmleight.AppendChild(xmleightmaxlt);
                 //Prtg Portal - 2 = error - 1 warning - 0 green
                 //Here:        3 = error - 2=warning - 1=ok, 0=not validated (shown as 1)
-                XmlElement xmlechumax = myXML.CreateElement("LimitMaxWarning");
-                xmlechumax.InnerText = "1";
-                xmleight.AppendChild(xmlechumax);
+                XmlElement xmleightmaxwarn = myXML.CreateElement("LimitMaxWarning");
+                xmleightmaxwarn.InnerText = "1";
+                xmleight.AppendChild(xmleightmaxwarn);
 
-                XmlElement xmlephum = myXML.CreateElement("LimitWarningMsg");
-                if (errlvl > 1)
+                XmlElement xmleightwarnmsg = myXML.CreateElement("LimitWarningMsg");
+                if (errlvl > (int)Validation.ValidationStatus.StatusType.ok)
                 {
-                    xmlephum.InnerText = errmsg;
+                    xmleightwarnmsg.InnerText = errmsg;
                 }
-                xmleight.AppendChild(xmlephum);
+                xmleight.AppendChild(xmleightwarnmsg);
 
-                XmlElement xmlepmax = myXML.CreateElement("LimitErrorMsg");
-                if (errlvl > 2)
+                XmlElement xmleighterrmsg = myXML.CreateElement("LimitErrorMsg");
+                if (errlvl > (int)Validation.ValidationStatus.StatusType.warning)
                 {
-                    xmlepmax.InnerText = errmsg;
+                    xmleighterrmsg.InnerText = errmsg;
                 }
-                xmleight.AppendChild(xmlepmax);
+                xmleight.AppendChild(xmleighterrmsg);
                 //if Errlvl =1 = no rror name = text
 
-                if (errlvl > 1)
+                if (errlvl > (int)Validation.ValidationStatus.StatusType.ok)
                 {
                     XmlElement xmleightone = myXML.CreateElement("Text");
                     xmleightone.InnerText = errmsg;
@@ -285,9 +284,9 @@ namespace CyvoVia
              
                 xmleh.AppendChild(xmlehhval);
 
-                XmlElement xmlehhmin = myXML.CreateElement("LimitMode");
-                xmlehhmin.InnerText = "1";
-                xmleh.AppendChild(xmlehhmin);
+                XmlElement xmlehhmode = myXML.CreateElement("LimitMode");
+                xmlehhmode.InnerText = "1";
+                xmleh.AppendChild(xmlehhmode);
 
                 int valint = 0;
                 if (!int.TryParse(DB.GetConfigParameter("Monitoring", "Validation Interval"), out valint))
@@ -296,9 +295,9 @@ namespace CyvoVia
                     valint = 60 * 24;
                 }
 
-                XmlElement xmlehhminlt = myXML.CreateElement("LimitMaxError");
-                xmlehhminlt.InnerText = valint.ToString();
-                xmleh.AppendChild(xmlehhminlt);
+                XmlElement xmlehhmaxlt = myXML.CreateElement("LimitMaxError");
+                xmlehhmaxlt.InnerText = valint.ToString();
+                xmleh.AppendChild(xmlehhmaxlt);
             }
             catch (Exception)
             {
