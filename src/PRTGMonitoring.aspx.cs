@@ -15,7 +15,6 @@ namespace CyvoVia
             Response.CacheControl = "no-cache";
             Response.ContentType = "application/xml";
             Response.Cache.SetCacheability(HttpCacheability.NoCache);
-            Response.Cache.SetCacheability(HttpCacheability.NoCache);
             Response.Expires = -1;
             Response.Cache.SetAllowResponseInBrowserHistory(true);
 

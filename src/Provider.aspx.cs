@@ -64,7 +64,7 @@ namespace CyvoVia
             //Proceed with getting tag from DB.
             string shortname = DB.GetConfigParameter("Search Provider", "Prefix");
             string strdesription = "";
-            string strFilename = DB.GetConfigParameter("Filename", "Prefix"); ;
+            string strFilename = DB.GetConfigParameter("Filename", "Prefix");
             if (isGodmode == false)
             {
                 using (var conn = DB.GetSQLiteConnection())
@@ -113,7 +113,6 @@ namespace CyvoVia
             Response.CacheControl = "no-cache";
             Response.AddHeader("content-disposition", "attachment;filename=" + strFilename + ".osdx");
             Response.ContentType = "application/octet-stream";
-            Response.Cache.SetCacheability(HttpCacheability.NoCache);
             Response.Cache.SetCacheability(HttpCacheability.NoCache);
             Response.Expires = -1;
             Response.Cache.SetAllowResponseInBrowserHistory(true);

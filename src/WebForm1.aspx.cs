@@ -169,7 +169,6 @@ namespace CyvoVia
             Response.CacheControl = "no-cache";
             Response.ContentType = "application/xml";
             Response.Cache.SetCacheability(HttpCacheability.NoCache);
-            Response.Cache.SetCacheability(HttpCacheability.NoCache);
             Response.Expires = -1;
             Response.Cache.SetAllowResponseInBrowserHistory(true);
 
@@ -441,7 +440,6 @@ namespace CyvoVia
                                                 string AddFields = " System.ItemName, System.ItemPathDisplay,System.ItemUrl, System.DateModified, System.Size,  System.MIMEType, System.Author, System.DateCreated, System.ItemFolderPathDisplay, System.Search.AutoSummary,  System.FileExtension, System.ItemType ";
 
                                                 string SearchString = Request.QueryString["searchTerms"].ToLower();
-                                                SearchString.Replace("*", "%");
                                                 SearchString = SearchString.Replace("'", "''");
 
                                                 //datemodified:today datemodified:yesterday datemodified:this week datemodified:last week datemodified:this month datemodified:last month datemodified:this year datemodified:last year datemodified:> datemodified:<
