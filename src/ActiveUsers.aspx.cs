@@ -53,7 +53,7 @@ namespace CyvoVia
                             dr["GodMode"] = dr["GodMode"] + tc.GodMode.ToString();
 
                             if (dr["FirstAccessed"].ToString().Length > 0) { dr["Tag"] = dr["Tag"] + "<br />\r\n"; }
-                            dr["Tag"] = dr["Tag"] + tc.Tag.ToString();
+                            dr["Tag"] = dr["Tag"] + tc.Tag;
 
                             if (dr["FirstAccessed"].ToString().Length > 0) { dr["FirstAccessed"] = dr["FirstAccessed"] + "<br />\r\n"; }
                             dr["FirstAccessed"] = dr["FirstAccessed"] + tc.FirstAccessed.ToString();
@@ -62,7 +62,7 @@ namespace CyvoVia
                             dr["LastAccessed"] = dr["LastAccessed"] + tc.LastAccessed.ToString();
 
                             if (dr["SearchTerms"].ToString().Length > 0) { dr["SearchTerms"] = dr["SearchTerms"] + "<br />\r\n"; }
-                            dr["SearchTerms"] = dr["SearchTerms"] + tc.SearchTerms.ToString();
+                            dr["SearchTerms"] = dr["SearchTerms"] + tc.SearchTerms;
                         }
                     }
                     catch (Exception) {}
@@ -95,11 +95,11 @@ namespace CyvoVia
                 int thisIndex = -1;
                 int.TryParse(e.CommandArgument.ToString(), out thisIndex);
 
-                GridViewRow row = thisGridView.Rows[(int)thisIndex];
+                GridViewRow row = thisGridView.Rows[thisIndex];
 
                 if (e.CommandName == "ClearSession")
                 {                    
-                    string username = row.Cells[1].Text.ToString();
+                    string username = row.Cells[1].Text;
                     System.Collections.ObjectModel.Collection<Global.ClsCustomSessionVariables> colRemoveSessions = new System.Collections.ObjectModel.Collection<Global.ClsCustomSessionVariables>();
 
                     lock (Global.colCustomSessionVariables)

@@ -91,7 +91,7 @@ namespace CyvoVia
 
         protected void GridView1_RowEditing(object sender, System.Web.UI.WebControls.GridViewEditEventArgs e)
         {
-            GridView1.EditIndex = (int)e.NewEditIndex;
+            GridView1.EditIndex = e.NewEditIndex;
             BindData();
         }
 
@@ -173,7 +173,7 @@ namespace CyvoVia
 
         protected void GridView2_RowEditing(object sender, System.Web.UI.WebControls.GridViewEditEventArgs e)
         {
-            GridView2.EditIndex = (int)e.NewEditIndex;
+            GridView2.EditIndex = e.NewEditIndex;
             BindData();
         }
 
@@ -203,7 +203,7 @@ namespace CyvoVia
 
         protected void GridView3_RowEditing(object sender, System.Web.UI.WebControls.GridViewEditEventArgs e)
         {
-            GridView3.EditIndex = (int)e.NewEditIndex;
+            GridView3.EditIndex = e.NewEditIndex;
             BindData();
         }
 

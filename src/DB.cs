@@ -177,9 +177,9 @@ namespace CyvoVia
                             cmd.Parameters.Add("mainclass", DbType.String).Value = strClassName + "." + myType.Name;
                             cmd.Parameters.Add("procedure", DbType.String).Value = method.Name;
                             cmd.Parameters.Add("area", DbType.String).Value = Cut(Area, 255);
-                            cmd.Parameters.Add("message", DbType.String).Value = Cut(ex.Message.ToString(), 8192);
-                            cmd.Parameters.Add("source", DbType.String).Value = Cut(ex.Source.ToString(), 8192);
-                            cmd.Parameters.Add("stacktrace", DbType.String).Value = Cut(ex.StackTrace.ToString(), 8192);
+                            cmd.Parameters.Add("message", DbType.String).Value = Cut(ex.Message, 8192);
+                            cmd.Parameters.Add("source", DbType.String).Value = Cut(ex.Source, 8192);
+                            cmd.Parameters.Add("stacktrace", DbType.String).Value = Cut(ex.StackTrace, 8192);
                             cmd.Parameters.Add("data", DbType.String).Value = Cut(myData, 8192);
 
                             cmd.ExecuteNonQuery();

@@ -197,7 +197,7 @@ namespace CyvoVia
                 {
                     HyperLink hl = new HyperLink();
 
-                    if (GridView1.Rows[i].Cells[3].Text.ToString().ToLower() == @"GodMode".ToLower())
+                    if (GridView1.Rows[i].Cells[3].Text.ToLower() == @"GodMode".ToLower())
                     {
                         hl.NavigateUrl = @"./Provider.aspx?GodMode=enabled";
                         hl.ForeColor = System.Drawing.Color.Red;
@@ -205,10 +205,10 @@ namespace CyvoVia
                     }
                     else
                     {
-                        hl.NavigateUrl = @"./Provider.aspx?tag=" + HttpUtility.UrlEncode(HttpUtility.HtmlDecode(GridView1.Rows[i].Cells[3].Text.ToString()));
+                        hl.NavigateUrl = @"./Provider.aspx?tag=" + HttpUtility.UrlEncode(HttpUtility.HtmlDecode(GridView1.Rows[i].Cells[3].Text));
                     }
 
-                    hl.Text = GridView1.Rows[i].Cells[0].Text.ToString();
+                    hl.Text = GridView1.Rows[i].Cells[0].Text;
                     GridView1.Rows[i].Cells[0].Controls.Add(hl);
                 }
 

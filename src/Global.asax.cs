@@ -170,12 +170,12 @@ namespace CyvoVia
                 string stag = string.Empty;
                 int iteration = 0;
                 bool bGodMode = false;
-                if (req.QueryString["searchTerms"] != null) SerTerms = req.QueryString["searchTerms"].ToString();
-                if (req.QueryString["tag"] != null) stag = req.QueryString["tag"].ToString();
-                if (req.QueryString["GodMode"] != null && req.QueryString["GodMode"].ToString() == "IsGodMode") bGodMode = true;
+                if (req.QueryString["searchTerms"] != null) SerTerms = req.QueryString["searchTerms"];
+                if (req.QueryString["tag"] != null) stag = req.QueryString["tag"];
+                if (req.QueryString["GodMode"] != null && req.QueryString["GodMode"] == "IsGodMode") bGodMode = true;
                 if (req.QueryString["startIndex"] != null)
                 {
-                    int.TryParse(req.QueryString["startIndex"].ToString(), out iteration);
+                    int.TryParse(req.QueryString["startIndex"], out iteration);
                 }
 
                 ThisRequest NewReq = new ThisRequest

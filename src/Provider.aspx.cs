@@ -36,7 +36,7 @@ namespace CyvoVia
 
             bool isGodmode = false;
             string suburi = string.Empty;
-            if (Request.QueryString["GodMode"] != null && Request.QueryString["GodMode"].ToString() == "enabled")
+            if (Request.QueryString["GodMode"] != null && Request.QueryString["GodMode"] == "enabled")
             {
                 isGodmode = true;
                 suburi = "GodMode=IsGodMode&";
@@ -45,8 +45,8 @@ namespace CyvoVia
             string thistag = string.Empty;
             if (Request.QueryString["tag"] != null)
             {
-                thistag = Request.QueryString["tag"].ToString();
-                suburi = suburi + "tag=" + HttpUtility.UrlEncode(Request.QueryString["tag"].ToString()) + "&";
+                thistag = Request.QueryString["tag"];
+                suburi = suburi + "tag=" + HttpUtility.UrlEncode(Request.QueryString["tag"]) + "&";
             }
 
             //Create  Element: Url

@@ -115,7 +115,7 @@ namespace CyvoVia {
                                                             Global.GetMySessionVariables(SessionID).AddBadAuthRule(wRule);
                                                         }
                                                     } catch (Exception e) {
-                                                        DB.ErrorHandler(e, "", "FSA rules", Pth + " - " + wRule.IdentityReference.Value.ToString());
+                                                        DB.ErrorHandler(e, "", "FSA rules", Pth + " - " + wRule.IdentityReference.Value);
                                                         // A rule whose identity cannot be resolved is cached
                                                         // as bad so it does not raise and log again on every
                                                         // file.

@@ -23,7 +23,7 @@ namespace CyvoVia
             // page load.
             string version = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyFileVersionAttribute>().Version;
             string copyright = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyCopyrightAttribute>().Copyright;
-            LabelVersion.Text = "Version " + version.ToString() + " - " + copyright.ToString();
+            LabelVersion.Text = "Version " + version + " - " + copyright;
             HyperLinkVersion.NavigateUrl = DB.GetConfigParameter("Application", "Version Link");
             ImageLogo.Visible = false;
             try {

@@ -43,22 +43,22 @@ namespace CyvoVia
             
             if (Request.QueryString["searchTerms"] != null)
             {
-                SearchTerms = Request.QueryString["searchTerms"].ToString();
+                SearchTerms = Request.QueryString["searchTerms"];
             }
             if (Request.QueryString["tag"] != null)
             {
-                Tag = Request.QueryString["tag"].ToString();
+                Tag = Request.QueryString["tag"];
             }
             if (Request.QueryString["GodMode"] != null)
             {
-                if (Request.QueryString["GodMode"].ToString() == "IsGodMode")
+                if (Request.QueryString["GodMode"] == "IsGodMode")
                 {
                     GodMode = true;
                 }
             }
             if (Request.QueryString["startIndex"] != null)
             {
-                Int32.TryParse(Request.QueryString["startIndex"].ToString(), out StartIndex);
+                Int32.TryParse(Request.QueryString["startIndex"], out StartIndex);
             }
 
             Collection<Global.ClsCustomSessionVariables.TableAndCommand> ToRemove = new Collection<Global.ClsCustomSessionVariables.TableAndCommand>();
@@ -183,7 +183,7 @@ namespace CyvoVia
             bool GodMode = false;
             if (Request.QueryString["GodMode"] != null)
             {
-                if (Request.QueryString["GodMode"].ToString() == "IsGodMode")
+                if (Request.QueryString["GodMode"] == "IsGodMode")
                 {
                     GodMode = true;
                 }
@@ -222,22 +222,22 @@ namespace CyvoVia
 
                 if (Request.QueryString["searchTerms"] != null)
                 {
-                    SearchTerms = Request.QueryString["searchTerms"].ToString();
+                    SearchTerms = Request.QueryString["searchTerms"];
                 }
                 if (Request.QueryString["tag"] != null)
                 {
-                    Tag = Request.QueryString["tag"].ToString();
+                    Tag = Request.QueryString["tag"];
                 }
                 if (Request.QueryString["GodMode"] != null)
                 {
-                    if (Request.QueryString["GodMode"].ToString() == "IsGodMode")
+                    if (Request.QueryString["GodMode"] == "IsGodMode")
                     {
                         OldGodMode = true;
                     }
                 }
                 if (Request.QueryString["startIndex"] != null)
                 {
-                    Int32.TryParse(Request.QueryString["startIndex"].ToString(), out StartIndex);
+                    Int32.TryParse(Request.QueryString["startIndex"], out StartIndex);
                 }
 
                 Collection<Global.ClsCustomSessionVariables.TableAndCommand> ToRemove = new Collection<Global.ClsCustomSessionVariables.TableAndCommand>();
