@@ -155,12 +155,9 @@ namespace CyvoVia
                     {
 
                         // For better Logging - possibility to save direct to the database
-                        var st = new StackTrace();
-                        var sf = st.GetFrame(1);
-                        MethodBase method = sf.GetMethod();
+                        MethodBase method = new StackTrace().GetFrame(1).GetMethod();
 
                         Type myType = method.ReflectedType;
-                        string strClassName = myType.Namespace;
 
                         using (SQLiteCommand cmd = new SQLiteCommand(null, conn))
                         {
@@ -174,7 +171,7 @@ namespace CyvoVia
                             cmd.Parameters.Add("createddate", DbType.DateTime).Value = DateTime.Now;
                             cmd.Parameters.Add("username", DbType.String).Value = Cut(myUser, 255);
                             cmd.Parameters.Add("errornr", DbType.String).Value = ex.HResult.ToString();
-                            cmd.Parameters.Add("mainclass", DbType.String).Value = strClassName + "." + myType.Name;
+                            cmd.Parameters.Add("mainclass", DbType.String).Value = myType.Namespace + "." + myType.Name;
                             cmd.Parameters.Add("procedure", DbType.String).Value = method.Name;
                             cmd.Parameters.Add("area", DbType.String).Value = Cut(Area, 255);
                             cmd.Parameters.Add("message", DbType.String).Value = Cut(ex.Message, 8192);
@@ -263,11 +260,11 @@ namespace CyvoVia
                 conn.Open();
 
                 using (var cmd = new SQLiteCommand(SQL, conn))
-                using (var v1 = cmd.ExecuteReader())
+                using (var rdr = cmd.ExecuteReader())
                 {
-                    while (v1.Read())
+                    while (rdr.Read())
                     {
-                        varTemp.Add(v1.GetString(0));
+                        varTemp.Add(rdr.GetString(0));
                     }
                 }
 
