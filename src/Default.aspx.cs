@@ -66,21 +66,20 @@ namespace CyvoVia
             myTable.Columns.Add("Named Tag", typeof(string));
             myTable.Columns.Add("Tag", typeof(string));
 
-            List<ProviderEntry> strProviderItems = new List<ProviderEntry>();
+            List<ProviderEntry> colProviderItems = new List<ProviderEntry>();
 
-            WindowsPrincipal pricipal = new WindowsPrincipal((WindowsIdentity)User.Identity);
+            WindowsPrincipal principal = new WindowsPrincipal((WindowsIdentity)User.Identity);
             
-            if (pricipal.IsInRole(WindowsBuiltInRole.Administrator))
+            if (principal.IsInRole(WindowsBuiltInRole.Administrator))
             {
-                    ProviderEntry myEntry = new ProviderEntry
+                    colProviderItems.Add(new ProviderEntry
                     {
                         Named = true,
                         NameOrTag = @"GodMode",
                         Desc = @"all results - no access rights checks",
                         Tag = @"GodMode",
                         HTMLcode = @"<a href='/Provider.aspx?GodMode=enabled'>Search Provider - GodMode - all results - no access rights checks</a>",
-                    };
-                    strProviderItems.Add(myEntry);
+                    });
             }
 
 
@@ -111,7 +110,7 @@ namespace CyvoVia
                         }
                     }
 
-                    if ((!pricipal.IsInRole(WindowsBuiltInRole.Administrator)) && (ADgroup.Length > 0))
+                    if ((!principal.IsInRole(WindowsBuiltInRole.Administrator)) && (ADgroup.Length > 0))
                     {
                         try
                         {
@@ -122,7 +121,7 @@ namespace CyvoVia
                                     mydomainADgroup = myDomain + @"\" + mydomainADgroup;
                                 }
 
-                                if (!pricipal.IsInRole(mydomainADgroup))
+                                if (!principal.IsInRole(mydomainADgroup))
                                 {
                                     isOK = false;
                                 }
@@ -144,32 +143,30 @@ namespace CyvoVia
                     {
                         if (t != Name)
                         {
-                            ProviderEntry myEntry = new ProviderEntry
+                            colProviderItems.Add(new ProviderEntry
                             {
                                 Named = true,
                                 NameOrTag = Name,
                                 Desc = Desc,
                                 Tag = t,
                                 HTMLcode = @"<a href='/Provider.aspx?tag=" + t + "'>Search Provider: " + Name + "</a>",
-                            };
-                            strProviderItems.Add(myEntry);
+                            });
                         }
                         else
                         {
-                            ProviderEntry myEntry = new ProviderEntry
+                            colProviderItems.Add(new ProviderEntry
                             {
                                 NameOrTag = Name,
                                 Tag = t,
                                 HTMLcode = @"<a href='/Provider.aspx?tag=" + t + "'>Search Provider for tag group: " + t + "</a><br />\r\n",
-                            };
-                            strProviderItems.Add(myEntry);
+                            });
                         }
                     }
                 }
                 conn.Close();
 
 
-                foreach (ProviderEntry s in strProviderItems.Where(x => x.Named == true).OrderBy(x => x.NameOrTag))
+                foreach (ProviderEntry s in colProviderItems.Where(x => x.Named == true).OrderBy(x => x.NameOrTag))
                 {
                     DataRow dr = myTable.NewRow();
                     dr[0] = s.NameOrTag;
@@ -179,7 +176,7 @@ namespace CyvoVia
                     myTable.Rows.Add(dr);
                 }
 
-                foreach (ProviderEntry s in strProviderItems.Where(x => x.Named == false).OrderBy(x => x.NameOrTag))
+                foreach (ProviderEntry s in colProviderItems.Where(x => x.Named == false).OrderBy(x => x.NameOrTag))
                 {
                     DataRow dr = myTable.NewRow();
                     dr[0] = s.NameOrTag;
@@ -212,7 +209,7 @@ namespace CyvoVia
                     GridView1.Rows[i].Cells[0].Controls.Add(hl);
                 }
 
-                if (!pricipal.IsInRole(WindowsBuiltInRole.Administrator))
+                if (!principal.IsInRole(WindowsBuiltInRole.Administrator))
                 {
                     GridView1.Columns[2].Visible = false;
                     GridView1.Columns[3].Visible = false;

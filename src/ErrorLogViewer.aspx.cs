@@ -16,8 +16,8 @@ namespace CyvoVia
             LabelTitle.Text = DB.GetConfigParameter("Application", "Title") + @" - Log";
             Title = DB.GetConfigParameter("Application", "Title") + @" - Log";
 
-            WindowsPrincipal pricipal = new WindowsPrincipal((WindowsIdentity)User.Identity);
-            if (pricipal.IsInRole(WindowsBuiltInRole.Administrator))
+            WindowsPrincipal principal = new WindowsPrincipal((WindowsIdentity)User.Identity);
+            if (principal.IsInRole(WindowsBuiltInRole.Administrator))
             {
                 if (!this.Page.IsPostBack)
                 {
