@@ -63,7 +63,7 @@ namespace CyvoVia
 
             //Proceed with getting tag from DB.
             string shortname = DB.GetConfigParameter("Search Provider", "Prefix");
-            string strdesription = "";
+            string strdescription = "";
             string strFilename = DB.GetConfigParameter("Filename", "Prefix");
             if (isGodmode == false)
             {
@@ -80,7 +80,7 @@ namespace CyvoVia
                             {
                                 shortname = shortname + reader["FriendlyName"].ToString();
                                 strFilename = strFilename + thistag;
-                                strdesription=reader["Description"].ToString();
+                                strdescription=reader["Description"].ToString();
                                 break;
                             }
                         }
@@ -93,7 +93,7 @@ namespace CyvoVia
             {
                 shortname = shortname + "God Mode";
                 strFilename = strFilename + "GodMode";
-                strdesription = "Unrestricted search results over all available targets without ACL checks";
+                strdescription = "Unrestricted search results over all available targets without ACL checks";
             }
             strFilename = strFilename.Replace("\\", "");
             strFilename = strFilename.Replace(":", "");
@@ -101,7 +101,7 @@ namespace CyvoVia
 
             string strData = "<OpenSearchDescription xmlns=\"http://a9.com/-/spec/opensearch/1.1/\" xmlns:ms-ose=\"http://schemas.microsoft.com/opensearchext/2009/\">";
             strData = strData + "\n\r<ShortName>" + SecurityElement.Escape(shortname) + "</ShortName>";
-            strData = strData + "\n\r    <Description>" + SecurityElement.Escape(strdesription) + "</Description>";
+            strData = strData + "\n\r    <Description>" + SecurityElement.Escape(strdescription) + "</Description>";
             strData = strData + "\n\r    <Tags>" + SecurityElement.Escape(thistag) + "</Tags>";
             strData = strData + "\n\r    <Url type=\"application/rss+xml\" template=\"" + Request.Url.Scheme + "://" + Request.Url.Authority + "/Search.aspx?" + suburi.Replace("&", "&amp;") + "searchTerms={searchTerms}&amp;count=1&amp;startIndex={startIndex}\"></Url>";
             strData = strData + "\n\r    <ms-ose:MaximumResultCount>9999</ms-ose:MaximumResultCount>";
