@@ -147,14 +147,14 @@ namespace CyvoVia
             xmlerrval.InnerText = currentErrors.ToString();
             xmlefourth.AppendChild(xmlerrval);
 
-            XmlElement xmlefiveth = myXML.CreateElement("result");
-            RootPRTG.AppendChild(xmlefiveth);
+            XmlElement xmlefifth = myXML.CreateElement("result");
+            RootPRTG.AppendChild(xmlefifth);
             XmlElement xmlerrlogt = myXML.CreateElement("channel");
             xmlerrlogt.InnerText = "Total Errors in Log for today";
-            xmlefiveth.AppendChild(xmlerrlogt);
+            xmlefifth.AppendChild(xmlerrlogt);
             XmlElement xmlerrvalt = myXML.CreateElement("value");
             xmlerrvalt.InnerText = currentErrorsToday.ToString();
-            xmlefiveth.AppendChild(xmlerrvalt);
+            xmlefifth.AppendChild(xmlerrvalt);
 
             XmlElement xmlesixth = myXML.CreateElement("result");
             RootPRTG.AppendChild(xmlesixth);

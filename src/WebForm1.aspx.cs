@@ -910,22 +910,22 @@ namespace CyvoVia
                                                                     }
                                                                 }
 
-                                                                bool KnownBad = true;
+                                                                bool FirstMatch = true;
                                                                 try
                                                                 {
                                                                     foreach (DataRow dr_DB_d in dt_DB.Select("System.ItemUrl = '" + dtr_DB["System.ItemUrl"].ToString().Replace("'", "''") + "'"))
                                                                     {
                                                                         dr_DB_d.Delete();
-                                                                        if (!KnownBad)
+                                                                        if (!FirstMatch)
                                                                         {
                                                                             Redo = true;
                                                                         }
                                                                         else
                                                                         {
-                                                                            KnownBad = false;
+                                                                            FirstMatch = false;
                                                                         }
                                                                     }
-                                                                    if (!KnownBad && Redo)
+                                                                    if (!FirstMatch && Redo)
                                                                     {
                                                                         //once we kill bad stuff - we have to bounce out of this datatablereader
                                                                         break;
